@@ -12,8 +12,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using GUI.Model;
 using GUI.ViewModel;
-using WPF.JoshSmith.ServiceProviders.UI;
-using WPF_AlertMessageBox;
 
 
 namespace GUI.View {

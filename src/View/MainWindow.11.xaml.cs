@@ -4,7 +4,6 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using GUI.ViewModel;
 using System.Net.Sockets;
-using GUI.Define;
 using GUI.Model;
 using System.IO;
 using Path = System.IO.Path;
@@ -23,11 +22,6 @@ namespace GUI.View
     /// </summary>
     public partial class MainWindow : Window
     {
-        /// <summary>
-        /// A single buffer shared by every MainWindow instance, because the field is static. Its
-        /// length is fixed at 1048 bytes.
-        /// </summary>
-        private static byte[] background_buffer = new byte[1048];
         /// <summary>
         /// These brushes are static and shared by every drawing pass, so they are created once and
         /// never changed afterwards.

@@ -11,7 +11,6 @@ using System.Globalization;
 using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Threading;
 using System.Windows.Resources;
-using GUI.Common.Util;
 using GUI.Model;
 
 namespace GUI.View
@@ -21,25 +20,6 @@ namespace GUI.View
     /// </summary>
     public partial class MainWindow : Window
     {
-        string Install_Postion = null;
-        private const double AutoCalibrateFlatWindowRatio = 0.16;
-        private const int AutoCalibrateFlatMinHalfWindow = 32;
-        private const int AutoCalibrateFlatMaxHalfWindow = 60;
-        private const double AutoZoneInvalidDistance = 65000;
-        private const double AutoZoneFrontHalfAngleDegree = 10;
-        private const double AutoZoneMinFrontDepth = 1800;
-        private const double AutoZoneFarBandWidth = 500;
-        private const double AutoZoneNearBandWidth = 550;
-        private const double AutoZoneNarrowHalfRatio = 0.55;
-        private const double AutoZoneMinWideHalfY = 900;
-        private const double AutoZoneMaxHalfY = 2800;
-        private const double AutoZoneBandMaxDepth = 25000;
-        private const double AutoZoneMinSecondaryVerticalGap = 110;
-        private const double AutoZoneLowerInnerMinHeight = 260;
-        private const double AutoZoneLowerInnerMaxHeight = 380;
-
-        public byte[] BackGround_Buffer { get; set; }
-        public byte[] Live_Buffer { get; set; }
 
         /// <summary>
         /// Finds the first depth gap behind depthStart, looking only at points inside [minY, maxY]

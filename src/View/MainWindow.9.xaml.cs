@@ -19,27 +19,6 @@ namespace GUI.View
     /// </summary>
     public partial class MainWindow : Window
     {
-        private MainModel Mymodel = null;
-
-        private const double InstallDegreeMax = 360;
-        private const double AutoCalibrateFlatWindowRatio = 0.16;
-        private const int AutoCalibrateFlatMinHalfWindow = 32;
-        private const int AutoCalibrateFlatMaxHalfWindow = 60;
-        private const double AutoCalibrateCornerSearchMinDegree = -23;
-        private const double AutoCalibrateCenterSearchMinDegree = -68;
-        private const double AutoCalibrateCenterSearchMaxDegree = -28;
-        private const int AutoCalibrateAnchorHalfWindow = 14;
-        private const int AutoCalibrateMinPoints = 18;
-        private const double AutoCalibrateMinIndexSpanRatio = 0.18;
-        private const int AutoCalibrateScanMaxStep = 20;
-        private const double AutoCalibrateResidualDistanceRatio = 0.04;
-        private const double AutoCalibrateMaxCorrectionDegree = 85;
-        private const double AutoZoneFrontHalfAngleDegree = 10;
-        private const double AutoZoneCenterFillMaxOverlapRatio = 0.20;
-        private const double AutoZoneEmptyRectMeanLimitTrimLowQuantile = 0.10;
-        private const int AutoZoneSaveCommandGapMs = 250;
-
-        string Install_Postion;
 
         /// <summary>
         /// This maps screen coordinates to depth/lateral axes for each install position, checked in

@@ -34,7 +34,6 @@ namespace GUI.View
         MainModel Mymodel;
         MainViewModel viewModel;
         static byte[] live_buffer = new byte[1536 * 16 * 2];
-        public byte[] Live_Buffer { get; set; }
         public event PropertyChangedEventHandler PropertyChanged;
 
         const double LiveSensorMarkerSize = 30.0;
@@ -141,12 +140,10 @@ namespace GUI.View
         const int AutoZoneFreeSpaceMaximumAxisCells = 400;
         const double AutoZoneFreeSpaceMeaningfulContraction = 120.0;
         const double AutoZoneFreeSpaceMinimumZoneDepth = 100.0;
-        const int AutoZoneFreeSpacePartitionBeamWidth = 12;
         const int AutoZoneFreeSpacePartitionSplitLimit = 8;
         const int AutoZoneFreeSpaceCoverageGlobalCandidateLimit = 1200;
         const int AutoZoneFreeSpaceCoverageBoundaryCandidateLimit = 8;
         const int AutoZoneFreeSpaceCoverageSearchStateLimit = 48;
-        const int AutoZoneFreeSpaceCoverageSearchBranchLimit = 24;
 
         public Point prePosition;
         int zone_left = 0;
@@ -388,12 +385,10 @@ namespace GUI.View
             ((Storyboard)설치관련_로직.Resources["Left_install"]).Begin();
         }
 
-        string Install_Postion;
         const double BackgroundDotSize = 2.4;
         const double BackgroundOffsetDotSize = 2.8;
         const double BackgroundOffsetDistance = 200.0;
         static byte[] background_buffer = new byte[1536 * 16 * 2];
-        static readonly System.Windows.Media.Brush BackgroundDotBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(0, 196, 220));
         const int BackgroundOffsetClusterMaxBeamGap = 2;
         const double BackgroundOffsetClusterMaxPointGap = 150.0;
         const double BackgroundOffsetClusterAxisDominanceRatio = 1.35;
@@ -403,7 +398,6 @@ namespace GUI.View
         const double BackgroundOffsetClusterBoxPadding = 7.0;
         const double BackgroundOffsetClusterMinimumBoxSize = 12.0;
 
-        readonly List<Ellipse> backgroundDotPool = new List<Ellipse>();
 
         /// <summary>
         /// Setting the same array instance again raises no change notification. This is a reference
