@@ -38,7 +38,7 @@ namespace GUI.Model
         private static double install_Degree;
 
         private readonly MainViewModel viewModel;
-        private readonly MainWindow window;
+        private MainWindow window;
         private readonly object sendLock = new object();
         private readonly int[] pending = new int[256];
         private Task sendChain = Task.CompletedTask;
@@ -57,12 +57,12 @@ namespace GUI.Model
         {
             this.viewModel = viewModel;
             if (viewModel != null)
-                window = FindMainWindow();
+                CaptureWindow();
         }
 
-        private static MainWindow FindMainWindow()
+        private void CaptureWindow()
         {
-            return Application.Current?.MainWindow as MainWindow;
+            window = Application.Current?.MainWindow as MainWindow;
         }
 
         public string ip_1 { get; set; } = "127";
