@@ -14,6 +14,9 @@ using Microsoft.Win32.SafeHandles;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
+using System.Windows.Data;
+using System.Windows.Input;
+using System.Windows.Media.Animation;
 
 namespace GUI.View
 {
@@ -459,6 +462,7 @@ namespace GUI.View
                 return;
             }
             _contentLoaded = true;
+            DataContext = new MainViewModel();
 
             MouseLeftButtonDown += Window_MouseLeftButtonDown;
             MouseWheel += MainWindow_MouseWheel;
@@ -687,17 +691,19 @@ namespace GUI.View
             Live_Viewer_Zone_2 = new Canvas();
             Live_Viewer_Zone_3 = new Canvas();
             Live_Viewer_Zone_4 = new Canvas();
-            Live_View.Children.Add(Live_Viewer_Fov);
-            Live_View.Children.Add(Live_Viewer_Visibility);
-            Live_View.Children.Add(Live_Viewer_Background);
-            Live_View.Children.Add(Live_Viewer_BackgroundOffset);
-            Live_View.Children.Add(Live_Viewer_BackgroundClusters);
-            Live_View.Children.Add(Live_Viewer_Dot);
-            Live_View.Children.Add(Live_Viewer_Zone);
-            Live_View.Children.Add(Live_Viewer_Zone_2);
-            Live_View.Children.Add(Live_Viewer_Zone_3);
-            Live_View.Children.Add(Live_Viewer_Zone_4);
+            // The layers sit over Live_View in the same cell, so they share its size and the grid
+            // redraw, which clears Live_View, leaves them in place.
             Live_Data_Frame.Children.Add(Live_View);
+            Live_Data_Frame.Children.Add(Live_Viewer_Fov);
+            Live_Data_Frame.Children.Add(Live_Viewer_Visibility);
+            Live_Data_Frame.Children.Add(Live_Viewer_Background);
+            Live_Data_Frame.Children.Add(Live_Viewer_BackgroundOffset);
+            Live_Data_Frame.Children.Add(Live_Viewer_BackgroundClusters);
+            Live_Data_Frame.Children.Add(Live_Viewer_Dot);
+            Live_Data_Frame.Children.Add(Live_Viewer_Zone);
+            Live_Data_Frame.Children.Add(Live_Viewer_Zone_2);
+            Live_Data_Frame.Children.Add(Live_Viewer_Zone_3);
+            Live_Data_Frame.Children.Add(Live_Viewer_Zone_4);
 
             Viewer_LayerMenu = new Border();
             var layerMenuPanel = new StackPanel();
@@ -807,22 +813,24 @@ namespace GUI.View
             Zone_Reset_Btn_4.Click += Zone_Reset_Btn_4_Click;
             Zone_Auto_Set_Btn = new Button();
             Zone_Auto_Set_Btn.Click += Zone_Auto_Set_Btn_Click;
-            영역저장하기.Children.Add(Zone_Save_Btn_1);
-            영역저장하기.Children.Add(Zone_Save_Btn_2);
-            영역저장하기.Children.Add(Zone_Save_Btn_3);
-            영역저장하기.Children.Add(Zone_Save_Btn_4);
-            영역저장하기.Children.Add(x1_Value);
-            영역저장하기.Children.Add(y1_Value);
-            영역저장하기.Children.Add(x2_Value);
-            영역저장하기.Children.Add(y2_Value);
-            영역저장하기.Children.Add(Zone_Saved_Btn_1);
-            영역저장하기.Children.Add(Zone_Reset_Btn_1);
-            영역저장하기.Children.Add(Zone_Saved_Btn_2);
-            영역저장하기.Children.Add(Zone_Reset_Btn_2);
-            영역저장하기.Children.Add(Zone_Saved_Btn_3);
-            영역저장하기.Children.Add(Zone_Reset_Btn_3);
-            영역저장하기.Children.Add(Zone_Saved_Btn_4);
-            영역저장하기.Children.Add(Zone_Reset_Btn_4);
+            var 영역편집 = new Grid();
+            영역저장하기.Children.Add(영역편집);
+            영역편집.Children.Add(Zone_Save_Btn_1);
+            영역편집.Children.Add(Zone_Save_Btn_2);
+            영역편집.Children.Add(Zone_Save_Btn_3);
+            영역편집.Children.Add(Zone_Save_Btn_4);
+            영역편집.Children.Add(x1_Value);
+            영역편집.Children.Add(y1_Value);
+            영역편집.Children.Add(x2_Value);
+            영역편집.Children.Add(y2_Value);
+            영역편집.Children.Add(Zone_Saved_Btn_1);
+            영역편집.Children.Add(Zone_Reset_Btn_1);
+            영역편집.Children.Add(Zone_Saved_Btn_2);
+            영역편집.Children.Add(Zone_Reset_Btn_2);
+            영역편집.Children.Add(Zone_Saved_Btn_3);
+            영역편집.Children.Add(Zone_Reset_Btn_3);
+            영역편집.Children.Add(Zone_Saved_Btn_4);
+            영역편집.Children.Add(Zone_Reset_Btn_4);
             영역저장하기.Children.Add(Zone_Auto_Set_Btn);
             Main_WIndow.Children.Add(영역저장하기);
 
@@ -874,6 +882,297 @@ namespace GUI.View
             OnboardingCanvas.Children.Add(OnboardingCard);
             OnboardingOverlay.Children.Add(OnboardingCanvas);
             Main_WIndow.Children.Add(OnboardingOverlay);
+
+            // 배치, 명령과 바인딩
+            var vm = (MainViewModel)DataContext;
+            Brush accent = new SolidColorBrush(Color.FromRgb(0x25, 0xD0, 0xC7));
+            Title = "LZR 설정 콘솔";
+            Width = 1600;
+            Height = 960;
+            Split(Main_WIndow, 4, 0);
+            Main_WIndow.RowDefinitions[2].Height = new GridLength(1, GridUnitType.Star);
+            Main_WIndow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(440) });
+            Main_WIndow.ColumnDefinitions.Add(new ColumnDefinition());
+
+            // 상단: 장치 상태와 창 버튼
+            var 상태표시 = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 4, 8, 4) };
+            var heartBitText = new TextBlock { Foreground = Brushes.White, Padding = new Thickness(8, 2, 8, 2) };
+            Bind(heartBitText, TextBlock.TextProperty, nameof(MainViewModel.HeartBitStatusText));
+            Bind(heartBitText, TextBlock.BackgroundProperty, nameof(MainViewModel.HeartBitStatusBrush));
+            var frequencyText = new TextBlock { Margin = new Thickness(12, 2, 12, 2) };
+            Bind(frequencyText, TextBlock.TextProperty, nameof(MainViewModel.HeaderFrequencyText));
+            var versionText = new TextBlock { Margin = new Thickness(0, 2, 0, 2) };
+            Bind(versionText, TextBlock.TextProperty, nameof(MainViewModel.BuildVersionText));
+            상태표시.Children.Add(heartBitText);
+            상태표시.Children.Add(frequencyText);
+            상태표시.Children.Add(versionText);
+            Main_WIndow.Children.Add(Cell(상태표시, 0, 0, 2));
+            Button[] windowButtons = { Onboarding_Help_Btn, Min_Btn, Max_Btn, Close_Btn };
+            string[] windowCaptions = { "안내", "0", "1", "r" };
+            for (int i = 0; i < windowButtons.Length; i++)
+            {
+                Cell(windowButtons[i], 0, 1).Content = windowCaptions[i];
+                windowButtons[i].Width = 40;
+                windowButtons[i].HorizontalAlignment = HorizontalAlignment.Right;
+                windowButtons[i].Margin = new Thickness(0, 4, 4 + 44 * (windowButtons.Length - 1 - i), 4);
+                // 창 버튼 기호는 Marlett 글꼴로 그린다 (Max_Btn은 "1"과 "2"로 바뀐다).
+                if (i > 0)
+                    windowButtons[i].FontFamily = new FontFamily("Marlett");
+            }
+
+            // 왼쪽: 설정 묶음
+            Cell(Config_Tab, 1, 0);
+            Grid.SetRowSpan(Config_Tab, 3);
+            Split(Config_Tab, 6, 1);
+            Grid[] configGroups = { IP설정, 모드선택, SensitivityPresetBar, 물체크기, 유지시간, 설치위치 };
+            string[] configHeaders = { "장치 연결 (센서 번호 · IP · 포트)", "동작 모드", "감지 감도", "물체 크기 (최소 ~ 최대)", "유지 시간(ms) · 프레임 값", "설치 위치" };
+            int[] configRows = { 4, 3, 2, 2, 2, 2 };
+            int[] configColumns = { 6, 4, 5, 3, 3, 1 };
+            for (int i = 0; i < configGroups.Length; i++)
+            {
+                Cell(configGroups[i], i, 0).Margin = new Thickness(8, 6, 8, 6);
+                Split(configGroups[i], configRows[i], configColumns[i]);
+                configGroups[i].Children.Add(Cell(new TextBlock { Text = configHeaders[i], FontWeight = FontWeights.SemiBold }, 0, 0, configColumns[i]));
+            }
+
+            TextBox[] endpointBoxes = { IP_1_Text_Legacy, IP_2_Text_Legacy, IP_3_Text_Legacy, IP_4_Text_Legacy, IP_Port_Text_Legacy };
+            string[] endpointPaths = { "IP_1", "IP_2", "IP_3", "IP_4", "PORT" };
+            for (int i = 0; i < endpointBoxes.Length; i++)
+            {
+                Cell(endpointBoxes[i], 1, i + 1);
+                Bind(endpointBoxes[i], TextBox.TextProperty, endpointPaths[i]);
+                Bind(endpointBoxes[i], IsEnabledProperty, nameof(MainViewModel.ConnectionEndpointEditorEnabled));
+            }
+            Cell(Board_Toggle_btn_Legacy, 1, 0).Command = vm.Board_Toggle_Command;
+            Board_Toggle_btn_Legacy.ContentStringFormat = "센서 {0}";
+            Bind(Board_Toggle_btn_Legacy, ContentProperty, nameof(MainViewModel.Board_Toggle_Value));
+            Bind(Board_Toggle_btn_Legacy, IsEnabledProperty, nameof(MainViewModel.BoardToggleEnabled));
+            Cell(IP_Connect_Btn_Legacy, 2, 0, 2).Command = vm.IP_Connect_Command;
+            Bind(IP_Connect_Btn_Legacy, ContentProperty, nameof(MainViewModel.IP_Connect_Value));
+            Cell(IP_Config_Btn_Legacy, 2, 2, 2).Command = vm.IP_Config_Command;
+            IP_Config_Btn_Legacy.Content = "네트워크 설정";
+            Cell(Sensor_Reboot_Btn_Legacy, 2, 4, 2).Command = vm.Sensor_Reboot_Command;
+            Sensor_Reboot_Btn_Legacy.Content = "장치 재시작";
+            Cell(Debug, 3, 0, 6).IsReadOnly = true;
+            Bind(Debug, TextBox.TextProperty, nameof(MainViewModel.Debug_Value), BindingMode.OneWay);
+
+            Button[] modeButtons = { Use_Mode_Btn, Simple_Config_Mode_Btn, Detail_Config_Mode_Btn, Config_Load_All_Btn };
+            string[] modeCaptions = { "사용 모드", "간단 설정", "세부 설정", "전체 불러오기" };
+            ICommand[] modeCommands = { vm.Use_Mode_Command, vm.Simple_Config_Mode_Command, vm.Detail_Config_Mode_Command, vm.Config_Load_All_Command };
+            for (int i = 0; i < modeButtons.Length; i++)
+            {
+                Cell(modeButtons[i], 1, i).Content = modeCaptions[i];
+                modeButtons[i].Command = modeCommands[i];
+            }
+            Bind(Config_Load_All_Btn, IsEnabledProperty, nameof(MainViewModel.ConfigControlsEnabled));
+            Cell(Mode_Bar_Grid, 2, 0, 3);
+            Split(Mode_Bar_Grid, 0, 3);
+            Border[] modeBars = { Mode_Use_bar, Mode_SimpleConfig_bar, Mode_DetailConfig_bar };
+            for (int i = 0; i < modeBars.Length; i++)
+            {
+                Cell(modeBars[i], 0, i).Height = 3;
+                modeBars[i].Background = accent;
+            }
+            Mode_Bar_Grid.Resources["Use_Mode"] = OpacityStoryboard(Mode_Use_bar, Mode_SimpleConfig_bar, Mode_DetailConfig_bar);
+            Mode_Bar_Grid.Resources["Simple_Config_Mode"] = OpacityStoryboard(Mode_SimpleConfig_bar, Mode_Use_bar, Mode_DetailConfig_bar);
+            Mode_Bar_Grid.Resources["Detail_Config_Mode"] = OpacityStoryboard(Mode_DetailConfig_bar, Mode_Use_bar, Mode_SimpleConfig_bar);
+
+            ToggleButton[] sensitivityButtons = { Sensitivity_VeryStrong_Btn, Sensitivity_Strong_Btn, Sensitivity_Normal_Btn, Sensitivity_Weak_Btn, Sensitivity_VeryWeak_Btn };
+            string[] sensitivityNames = { "VeryStrong", "Strong", "Normal", "Weak", "VeryWeak" };
+            string[] sensitivityCaptions = { "매우 강함", "강함", "보통", "약함", "매우 약함" };
+            ICommand[] sensitivityCommands = { vm.Sensitivity_VeryStrong_Command, vm.Sensitivity_Strong_Command, vm.Sensitivity_Normal_Command, vm.Sensitivity_Weak_Command, vm.Sensitivity_VeryWeak_Command };
+            for (int i = 0; i < sensitivityButtons.Length; i++)
+            {
+                Cell(sensitivityButtons[i], 1, i).Content = sensitivityCaptions[i];
+                sensitivityButtons[i].Command = sensitivityCommands[i];
+                Bind(sensitivityButtons[i], ToggleButton.IsCheckedProperty, "IsSensitivity" + sensitivityNames[i] + "Selected", BindingMode.OneWay);
+            }
+
+            Cell(Detect_Obj_Value_min, 1, 0);
+            Cell(DetectObj_RangeHost, 1, 1);
+            Cell(Detect_Obj_Value_max, 1, 2);
+            Bind(Detect_Obj_Value_min, TextBox.TextProperty, nameof(MainViewModel.DETECT_OBJ_min));
+            Bind(Detect_Obj_Value_max, TextBox.TextProperty, nameof(MainViewModel.DETECT_OBJ_max));
+            foreach (FrameworkElement part in new FrameworkElement[] { Detect_Obj_Value_min, DetectObj_RangeHost, Detect_Obj_Value_max })
+                Bind(part, IsEnabledProperty, nameof(MainViewModel.DetectObjectEditorEnabled));
+            DetectObj_RangeCanvas.Height = DetectObjectThumbSize;
+            DetectObj_RangeTrack.Height = DetectObj_RangeFill.Height = 4;
+            Canvas.SetTop(DetectObj_RangeTrack, (DetectObjectThumbSize - 4) / 2);
+            Canvas.SetTop(DetectObj_RangeFill, (DetectObjectThumbSize - 4) / 2);
+            DetectObj_RangeTrack.Background = Brushes.LightGray;
+            DetectObj_RangeFill.Background = accent;
+            DetectObj_MinThumb.Width = DetectObj_MinThumb.Height = DetectObj_MaxThumb.Width = DetectObj_MaxThumb.Height = DetectObjectThumbSize;
+
+            Cell(Maintain_Time, 1, 0);
+            Cell(Frame_Value, 1, 1);
+            Cell(Settings_Save_All_Btn, 1, 2).Content = "설정 저장";
+            Settings_Save_All_Btn.Command = vm.Settings_Save_All_Command;
+            Bind(Maintain_Time, TextBox.TextProperty, nameof(MainViewModel.MAINTAIN_TIME));
+            Bind(Maintain_Time, IsEnabledProperty, nameof(MainViewModel.MaintainTimeEditorEnabled));
+            Bind(Frame_Value, TextBox.TextProperty, nameof(MainViewModel.FRAME_VALUE));
+            Bind(Frame_Value, IsEnabledProperty, nameof(MainViewModel.FrameEditorEnabled));
+            Bind(Settings_Save_All_Btn, IsEnabledProperty, nameof(MainViewModel.SettingsSaveConfigLoaded));
+
+            // 설치 위치: 3x3 칸 (가운데 칸 제외), 선택된 칸 아래에 막대
+            Cell(설치관련_로직, 1, 0);
+            Split(설치관련_로직, 3, 3);
+            Button[] installButtons = { Left_install_Btn, Center_install_Btn, Right_install_Btn, MiddleLeft_install_Btn, MiddleRight_install_Btn, BottomLeft_install_Btn, BottomCenter_install_Btn, BottomRight_install_Btn };
+            Border[] installBars = { Install_bar, Install_Center_bar, Install_Right_bar, Install_MiddleLeft_bar, Install_MiddleRight_bar, Install_BottomLeft_bar, Install_BottomCenter_bar, Install_BottomRight_bar };
+            ICommand[] installCommands = { vm.Left_install_Comand, vm.Center_install_Command, vm.Right_install_Command, vm.MiddleLeft_install_Command, vm.MiddleRight_install_Command, vm.BottomLeft_install_Command, vm.BottomCenter_install_Command, vm.BottomRight_install_Command };
+            string[] installCaptions = { "왼쪽 위", "가운데 위", "오른쪽 위", "왼쪽 가운데", "오른쪽 가운데", "왼쪽 아래", "가운데 아래", "오른쪽 아래" };
+            int[] installCells = { 0, 1, 2, 3, 5, 6, 7, 8 };
+            for (int i = 0; i < installButtons.Length; i++)
+            {
+                Cell(installButtons[i], installCells[i] / 3, installCells[i] % 3).Content = installCaptions[i];
+                installButtons[i].Command = installCommands[i];
+                installButtons[i].Margin = new Thickness(2, 2, 2, 7);
+                Cell(installBars[i], installCells[i] / 3, installCells[i] % 3).Height = 3;
+                installBars[i].VerticalAlignment = VerticalAlignment.Bottom;
+                installBars[i].Background = accent;
+            }
+            설치관련_로직.Resources["Left_install"] = OpacityStoryboard(Install_bar, Install_Center_bar, Install_Right_bar, Install_MiddleLeft_bar, Install_MiddleRight_bar, Install_BottomLeft_bar, Install_BottomCenter_bar, Install_BottomRight_bar);
+
+            // 오른쪽 위: 설치 각도, 기준 배경, 줌, 표시 항목
+            Cell(Viewer_LayerMenu_Btn, 1, 1).Content = "표시 항목";
+            Viewer_LayerMenu_Btn.HorizontalAlignment = HorizontalAlignment.Right;
+            Cell(Zoom_Control, 1, 1).Margin = new Thickness(0, 0, 90, 0);
+            Split(Zoom_Control, 1, 7);
+            Zoom_Control.Children.Add(Cell(new TextBlock { Text = "설치 각도", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) }, 0, 0));
+            Cell(Install_Degree_Auto_Calibrate_Btn, 0, 1).Content = "자동 보정";
+            Bind(Install_Degree_Auto_Calibrate_Btn, VisibilityProperty, nameof(MainViewModel.InstallDegreeAutoVisibility));
+            Cell(Install_Degree_Decrease_Btn, 0, 2).Content = "−";
+            Cell(Install_Degree_Value, 0, 3);
+            Cell(Install_Degree_Increase_Btn, 0, 4).Content = "+";
+            foreach (FrameworkElement part in new FrameworkElement[] { Install_Degree_Decrease_Btn, Install_Degree_Value, Install_Degree_Increase_Btn })
+            {
+                Bind(part, VisibilityProperty, nameof(MainViewModel.InstallDegreeStepperVisibility));
+                Bind(part, IsEnabledProperty, nameof(MainViewModel.InstallDegreeEditorEnabled));
+            }
+            Bind(Install_Degree_Value, TextBox.TextProperty, nameof(MainViewModel.INSTALL_DEGREE));
+            Cell(Background_Save_Btn, 0, 5).Content = "기준 배경 저장";
+            Background_Save_Btn.Command = vm.Background_Save_Command;
+            Bind(Background_Save_Btn, IsEnabledProperty, nameof(MainViewModel.ConfigControlsEnabled));
+            Cell(Zoom_Slider, 0, 6).Minimum = ZoomMin;
+            Zoom_Slider.Maximum = ZoomMax;
+            Zoom_Slider.VerticalAlignment = VerticalAlignment.Center;
+
+            // 라이브 뷰와 표시 항목 메뉴
+            Cell(라이브뷰, 2, 1);
+            Live_Data_Frame.ClipToBounds = true;
+            Live_View.Background = new SolidColorBrush(Color.FromRgb(0x05, 0x08, 0x0C));
+            TextElement.SetForeground(Live_Data_Frame, Brushes.LightGray);
+            // 영역 편집은 빈 곳을 눌러 시작하므로 영역 캔버스는 투명 배경으로 클릭을 받는다.
+            foreach (Canvas zoneCanvas in new[] { Live_Viewer_Zone, Live_Viewer_Zone_2, Live_Viewer_Zone_3, Live_Viewer_Zone_4 })
+                zoneCanvas.Background = Brushes.Transparent;
+            ToggleButton[] layerToggles = { Viewer_Live_Layer_Toggle, Viewer_Background_Layer_Toggle, Viewer_Fov_Layer_Toggle, Viewer_Zone_Layer_Toggle };
+            string[] layerTags = { "Live", "Background", "Fov", "Zone" };
+            string[] layerCaptions = { "현재 감지점", "기준 배경점", "센서 감지 범위", "저장된 감지 영역" };
+            for (int i = 0; i < layerToggles.Length; i++)
+            {
+                layerToggles[i].Tag = layerTags[i];
+                layerToggles[i].Content = layerCaptions[i];
+                layerToggles[i].Margin = new Thickness(4);
+                layerToggles[i].IsChecked = true;
+            }
+            Viewer_LayerMenu.Visibility = Visibility.Collapsed;
+            Viewer_LayerMenu.HorizontalAlignment = HorizontalAlignment.Right;
+            Viewer_LayerMenu.VerticalAlignment = VerticalAlignment.Top;
+            Viewer_LayerMenu.Background = Brushes.White;
+            // The zone layers are raised to 3 (5 while edited); the menu stays above them.
+            Panel.SetZIndex(Viewer_LayerMenu, 10);
+
+            // 아래: 감지 영역 편집과 자동 생성
+            Cell(영역저장하기, 3, 1);
+            Split(영역저장하기, 1, 1);
+            영역저장하기.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            Split(영역편집, 4, 8);
+            Bind(영역편집, VisibilityProperty, nameof(MainViewModel.ZoneEditorVisibility));
+            Bind(영역편집, IsEnabledProperty, nameof(MainViewModel.ZoneEditorEnabled));
+            영역편집.Children.Add(Cell(new TextBlock { Text = "감지 영역 (x1 · y1 · x2 · y2, mm)", FontWeight = FontWeights.SemiBold }, 0, 0, 8));
+            Button[] zoneChips = { Zone_Save_Btn_1, Zone_Save_Btn_2, Zone_Save_Btn_3, Zone_Save_Btn_4 };
+            Button[] zoneSavedButtons = { Zone_Saved_Btn_1, Zone_Saved_Btn_2, Zone_Saved_Btn_3, Zone_Saved_Btn_4 };
+            Button[] zoneResetButtons = { Zone_Reset_Btn_1, Zone_Reset_Btn_2, Zone_Reset_Btn_3, Zone_Reset_Btn_4 };
+            TextBox[] zoneValues = { x1_Value, y1_Value, x2_Value, y2_Value };
+            ICommand[] zoneCommands = { vm.Zone_Saved_Command, vm.Zone_Saved_Command_2, vm.Zone_Saved_Command_3, vm.Zone_Saved_Command_4 };
+            for (int i = 0; i < zoneChips.Length; i++)
+            {
+                Cell(zoneChips[i], 1, i * 2, 2).Content = (i + 1) + "번 영역";
+                zoneChips[i].Foreground = Brushes.White;
+                Cell(zoneValues[i], 2, i * 2, 2).Text = "0";
+                Cell(zoneSavedButtons[i], 3, i * 2).Content = "저장";
+                zoneSavedButtons[i].Command = zoneCommands[i];
+                Cell(zoneResetButtons[i], 3, i * 2 + 1).Content = "초기화";
+            }
+            Cell(Zone_Auto_Set_Btn, 0, 1).Content = "영역 자동 생성";
+            Bind(Zone_Auto_Set_Btn, VisibilityProperty, nameof(MainViewModel.ZoneAutoVisibility));
+
+            // 알림과 안내
+            Cell(DebugToast, 2, 1);
+            DebugToast.HorizontalAlignment = HorizontalAlignment.Center;
+            DebugToast.VerticalAlignment = VerticalAlignment.Bottom;
+            DebugToast.Margin = new Thickness(0, 0, 0, 24);
+            DebugToast.Padding = new Thickness(12, 6, 12, 6);
+            DebugToast.Background = Brushes.White;
+            DebugToast.Opacity = 0;
+            DebugToast.IsHitTestVisible = false;
+            Cell(OnboardingOverlay, 0, 0, 2);
+            Grid.SetRowSpan(OnboardingOverlay, 4);
+            OnboardingOverlay.Visibility = Visibility.Collapsed;
+            Brush shade = new SolidColorBrush(Color.FromArgb(0xB0, 0, 0, 0));
+            foreach (Border part in new[] { OnboardingShadeTop, OnboardingShadeLeft, OnboardingShadeRight, OnboardingShadeBottom })
+                part.Background = shade;
+            OnboardingHighlight.BorderBrush = accent;
+            OnboardingHighlight.BorderThickness = new Thickness(2);
+            OnboardingCard.Background = Brushes.White;
+            OnboardingCard.Padding = new Thickness(16);
+            OnboardingSkip_Btn.Content = "건너뛰기";
+            OnboardingPrevious_Btn.Content = "이전";
+
+            Reset_bar();
+            EndZoneEdit(true);
+        }
+
+        private static T Cell<T>(T element, int row, int column, int columnSpan = 1) where T : UIElement
+        {
+            Grid.SetRow(element, row);
+            Grid.SetColumn(element, column);
+            Grid.SetColumnSpan(element, columnSpan);
+            if (element is Control control)
+                control.Margin = new Thickness(2);
+            return element;
+        }
+
+        /// <summary>
+        /// Adds rows sized to their content and columns that share the width equally.
+        /// </summary>
+        private static void Split(Grid grid, int rows, int columns)
+        {
+            for (int i = 0; i < rows; i++)
+                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            for (int i = 0; i < columns; i++)
+                grid.ColumnDefinitions.Add(new ColumnDefinition());
+        }
+
+        private static void Bind(FrameworkElement element, DependencyProperty property, string path, BindingMode mode = BindingMode.Default)
+        {
+            element.SetBinding(property, new Binding(path) { Mode = mode });
+        }
+
+        /// <summary>
+        /// Fades the shown bar in and the others of its group out.
+        /// </summary>
+        private static Storyboard OpacityStoryboard(UIElement shown, params UIElement[] hidden)
+        {
+            var storyboard = new Storyboard();
+            var elements = new List<UIElement>(hidden) { shown };
+            foreach (UIElement element in elements)
+            {
+                var animation = new DoubleAnimation(element == shown ? 1.0 : 0.0, TimeSpan.FromMilliseconds(150));
+                Storyboard.SetTarget(animation, element);
+                Storyboard.SetTargetProperty(animation, new PropertyPath(UIElement.OpacityProperty));
+                storyboard.Children.Add(animation);
+            }
+            return storyboard;
         }
 
     }

@@ -643,7 +643,8 @@ namespace GUI.View
 
 		public void UpdateGridLines()
         {
-            // All children are cleared, so the grid is rebuilt from scratch on each call.
+            // Live_View holds only the grid lines (the layers lie over it in Live_Data_Frame), so
+            // clearing it rebuilds the grid from scratch on each call.
             Live_View.Children.Clear();
             double stepMeters = 100 * Mymodel.ScaleFactor;
 

@@ -250,10 +250,10 @@ namespace GUI.View
             // chips lose their highlight.
             if (restoreButtons)
             {
-                Zone_Save_Btn_1.Visibility = Visibility.Hidden;
-                Zone_Save_Btn_2.Visibility = Visibility.Hidden;
-                Zone_Save_Btn_3.Visibility = Visibility.Hidden;
-                Zone_Save_Btn_4.Visibility = Visibility.Hidden;
+                Zone_Save_Btn_1.Visibility = Visibility.Visible;
+                Zone_Save_Btn_2.Visibility = Visibility.Visible;
+                Zone_Save_Btn_3.Visibility = Visibility.Visible;
+                Zone_Save_Btn_4.Visibility = Visibility.Visible;
                 SetZoneButtonSelection(0);
 
                 Zone_Saved_Btn_1.Visibility = Visibility.Visible;
