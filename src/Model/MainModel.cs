@@ -45,6 +45,7 @@ namespace GUI.Model
         private TcpClient client;
         private NetworkStream stream;
         private CancellationTokenSource connectCancel;
+        private volatile bool connectCancelledByUser;
         private Timer statusTimer;
         private int session;
         private int sensorNumber = 1;
@@ -188,6 +189,7 @@ namespace GUI.Model
         {
             CancellationTokenSource cancel = new CancellationTokenSource(ConnectTimeoutMs);
             connectCancel = cancel;
+            connectCancelledByUser = false;
             TcpClient tcp = new TcpClient { NoDelay = true };
             try
             {
@@ -197,7 +199,7 @@ namespace GUI.Model
             {
                 tcp.Dispose();
                 if (viewModel != null)
-                    ReportConnectFailure(cancel.IsCancellationRequested ? null : ex.Message);
+                    ReportConnectFailure(connectCancelledByUser ? null : ex is OperationCanceledException ? "응답이 없습니다." : ex.Message);
                 return false;
             }
             finally
@@ -223,6 +225,7 @@ namespace GUI.Model
 
         public void CancelConnectionAttempt()
         {
+            connectCancelledByUser = true;
             connectCancel?.Cancel();
         }
 
@@ -515,8 +518,7 @@ namespace GUI.Model
                     default:
                         window?.Make_Background_Info(frame);
                         window?.Background(frame);
-                        if (command == MainViewModel.BACKGROUND_LOAD)
-                            viewModel.Debug_Value = "저장된 설정을 불러왔습니다.";
+                        viewModel.Debug_Value = command == MainViewModel.BACKGROUND_LOAD ? "저장된 설정을 불러왔습니다." : "기준 배경을 저장했습니다.";
                         break;
                 }
             });
