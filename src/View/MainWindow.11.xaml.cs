@@ -889,13 +889,14 @@ namespace GUI.View
             Title = "LZR 설정 콘솔";
             Width = 1600;
             Height = 960;
-            Split(Main_WIndow, 4, 0);
-            Main_WIndow.RowDefinitions[2].Height = new GridLength(1, GridUnitType.Star);
+            WindowStyle = WindowStyle.None;
+            Main_WIndow.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            Main_WIndow.RowDefinitions.Add(new RowDefinition());
             Main_WIndow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(440) });
             Main_WIndow.ColumnDefinitions.Add(new ColumnDefinition());
 
             // 상단: 장치 상태와 창 버튼
-            var 상태표시 = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(8, 4, 8, 4) };
+            var 상태표시 = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(8, 4, 8, 4) };
             var heartBitText = new TextBlock { Foreground = Brushes.White, Padding = new Thickness(8, 2, 8, 2) };
             Bind(heartBitText, TextBlock.TextProperty, nameof(MainViewModel.HeartBitStatusText));
             Bind(heartBitText, TextBlock.BackgroundProperty, nameof(MainViewModel.HeartBitStatusBrush));
@@ -922,7 +923,6 @@ namespace GUI.View
 
             // 왼쪽: 설정 묶음
             Cell(Config_Tab, 1, 0);
-            Grid.SetRowSpan(Config_Tab, 3);
             Split(Config_Tab, 6, 1);
             Grid[] configGroups = { IP설정, 모드선택, SensitivityPresetBar, 물체크기, 유지시간, 설치위치 };
             string[] configHeaders = { "장치 연결 (센서 번호 · IP · 포트)", "동작 모드", "감지 감도", "물체 크기 (최소 ~ 최대)", "유지 시간(ms) · 프레임 값", "설치 위치" };
@@ -1032,10 +1032,13 @@ namespace GUI.View
             }
             설치관련_로직.Resources["Left_install"] = OpacityStoryboard(Install_bar, Install_Center_bar, Install_Right_bar, Install_MiddleLeft_bar, Install_MiddleRight_bar, Install_BottomLeft_bar, Install_BottomCenter_bar, Install_BottomRight_bar);
 
-            // 오른쪽 위: 설치 각도, 기준 배경, 줌, 표시 항목
+            // 오른쪽: 위에 설치 각도, 기준 배경, 줌, 표시 항목 (높이 40), 가운데 라이브 뷰, 아래 감지 영역 (높이 150)
             Cell(Viewer_LayerMenu_Btn, 1, 1).Content = "표시 항목";
             Viewer_LayerMenu_Btn.HorizontalAlignment = HorizontalAlignment.Right;
+            Viewer_LayerMenu_Btn.VerticalAlignment = VerticalAlignment.Top;
             Cell(Zoom_Control, 1, 1).Margin = new Thickness(0, 0, 90, 0);
+            Zoom_Control.VerticalAlignment = VerticalAlignment.Top;
+            Zoom_Control.Height = 36;
             Split(Zoom_Control, 1, 7);
             Zoom_Control.Children.Add(Cell(new TextBlock { Text = "설치 각도", VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) }, 0, 0));
             Cell(Install_Degree_Auto_Calibrate_Btn, 0, 1).Content = "자동 보정";
@@ -1057,7 +1060,7 @@ namespace GUI.View
             Zoom_Slider.VerticalAlignment = VerticalAlignment.Center;
 
             // 라이브 뷰와 표시 항목 메뉴
-            Cell(라이브뷰, 2, 1);
+            Cell(라이브뷰, 1, 1).Margin = new Thickness(0, 40, 0, 150);
             Live_Data_Frame.ClipToBounds = true;
             Live_View.Background = new SolidColorBrush(Color.FromRgb(0x05, 0x08, 0x0C));
             TextElement.SetForeground(Live_Data_Frame, Brushes.LightGray);
@@ -1082,7 +1085,8 @@ namespace GUI.View
             Panel.SetZIndex(Viewer_LayerMenu, 10);
 
             // 아래: 감지 영역 편집과 자동 생성
-            Cell(영역저장하기, 3, 1);
+            Cell(영역저장하기, 1, 1).Height = 146;
+            영역저장하기.VerticalAlignment = VerticalAlignment.Bottom;
             Split(영역저장하기, 1, 1);
             영역저장하기.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             Split(영역편집, 4, 8);
@@ -1107,16 +1111,16 @@ namespace GUI.View
             Bind(Zone_Auto_Set_Btn, VisibilityProperty, nameof(MainViewModel.ZoneAutoVisibility));
 
             // 알림과 안내
-            Cell(DebugToast, 2, 1);
+            Cell(DebugToast, 1, 1);
             DebugToast.HorizontalAlignment = HorizontalAlignment.Center;
             DebugToast.VerticalAlignment = VerticalAlignment.Bottom;
-            DebugToast.Margin = new Thickness(0, 0, 0, 24);
+            DebugToast.Margin = new Thickness(0, 0, 0, 174);
             DebugToast.Padding = new Thickness(12, 6, 12, 6);
             DebugToast.Background = Brushes.White;
             DebugToast.Opacity = 0;
             DebugToast.IsHitTestVisible = false;
             Cell(OnboardingOverlay, 0, 0, 2);
-            Grid.SetRowSpan(OnboardingOverlay, 4);
+            Grid.SetRowSpan(OnboardingOverlay, 2);
             OnboardingOverlay.Visibility = Visibility.Collapsed;
             Brush shade = new SolidColorBrush(Color.FromArgb(0xB0, 0, 0, 0));
             foreach (Border part in new[] { OnboardingShadeTop, OnboardingShadeLeft, OnboardingShadeRight, OnboardingShadeBottom })
