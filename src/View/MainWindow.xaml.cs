@@ -495,6 +495,8 @@ namespace GUI.View
                     backgroundDotPool[i].Visibility = Visibility.Collapsed;
                 }
             }
+
+            RenderBackgroundOffsetDots(buffer, beam_list, live_view_offset_x, live_view_offset_y);
         }
 
         public void Make_Background_Info(byte[] buffer)
