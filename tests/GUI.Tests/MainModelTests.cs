@@ -64,6 +64,33 @@ namespace GUI.Tests
         }
 
         [Fact]
+        public void ACancelledConnectEndsAtOnceWithFalse()
+        {
+            // A listener whose backlog is full leaves further connects waiting.
+            using var scanner = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            scanner.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+            scanner.Listen(0);
+            model.port = ((IPEndPoint)scanner.LocalEndPoint).Port;
+            var waiting = new System.Collections.Generic.List<TcpClient>();
+            for (int i = 0; i < 4; i++)
+            {
+                var filler = new TcpClient();
+                filler.ConnectAsync(IPAddress.Loopback, model.port);
+                waiting.Add(filler);
+            }
+            Thread.Sleep(200);
+
+            var connecting = model.Connect_Board();
+            Thread.Sleep(300);
+            Assert.False(connecting.IsCompleted);
+            model.CancelConnectionAttempt();
+
+            Assert.True(connecting.Wait(1000));
+            Assert.False(connecting.Result);
+            waiting.ForEach(filler => filler.Dispose());
+        }
+
+        [Fact]
         public void SavedSettingsComeBackOnLoad()
         {
             Connect();
