@@ -4,8 +4,6 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
 using GUI.View;
 using GUI.ViewModel;
 using Point = System.Windows.Point;
@@ -270,7 +268,7 @@ namespace GUI.Model
                 return;
 
             if (viewModel != null)
-                BeginLoadOnUi(session);
+                Post(session, () => viewModel.BeginConfigDataLoad());
 
             byte[] msg;
             foreach (byte command in new[] { MainViewModel.DEGREE_LOAD, MainViewModel.DETECT_OBJ_LOAD, MainViewModel.FRAME_LOAD, MainViewModel.MAINTAIN_TIME_LOAD })
@@ -469,11 +467,6 @@ namespace GUI.Model
             });
         }
 
-        private void BeginLoadOnUi(int current)
-        {
-            Post(current, () => viewModel.BeginConfigDataLoad());
-        }
-
         private void ShowScanFrame(byte[] frame, bool detected, string heart, int current)
         {
             window?.Make_Live_Info(frame);
@@ -529,17 +522,11 @@ namespace GUI.Model
             if (window == null)
                 return;
 
+            // The window draws each zone from the shared model values with its own rectangle
+            // and colour, and clears an empty one.
             window.Make_Zone_Info();
-            Canvas[] canvases = { window.Live_Viewer_Zone, window.Live_Viewer_Zone_2, window.Live_Viewer_Zone_3, window.Live_Viewer_Zone_4 };
-            Brush[] brushes = { Brushes.Blue, Brushes.DodgerBlue, Brushes.LightSkyBlue, Brushes.PaleTurquoise };
-            for (int i = 0; i < 4; i++)
-            {
-                int z = i * 4;
-                if (zones[z + 2] > zones[z] && zones[z + 3] > zones[z + 1])
-                    window.Zone_Maker(zones[z], zones[z + 2], zones[z + 1], zones[z + 3], canvases[i], new System.Windows.Shapes.Rectangle(), brushes[i]);
-                else
-                    canvases[i].Children.Clear();
-            }
+            for (int zone = 1; zone <= 4; zone++)
+                window.RedrawZoneForEdit(zone);
         }
 
         /// <summary>

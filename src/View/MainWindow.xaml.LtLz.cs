@@ -447,7 +447,7 @@ namespace GUI.View
             y2_Value.Text = bottom.ToString();
         }
 
-        private void RedrawZoneForEdit(int zoneIndex)
+        internal void RedrawZoneForEdit(int zoneIndex)
         {
             int left;
             int right;
