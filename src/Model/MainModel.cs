@@ -310,8 +310,14 @@ namespace GUI.Model
                 // The link closed or broke; a short frame at its end is not decoded.
             }
 
-            if (current == session)
-                Report(current, "장치와의 연결이 끊어졌습니다.");
+            // The scanner closed or broke the link: the view model's own disconnect resets the
+            // window, then the loss is reported. A user's 해제 has already moved the session on.
+            if (current == session && viewModel != null)
+                Post(current, () =>
+                {
+                    viewModel.IP_Connect_Command.Execute(null);
+                    viewModel.Debug_Value = "장치와의 연결이 끊어졌습니다.";
+                });
         }
 
         private void HandleFrame(byte[] frame, int current)
