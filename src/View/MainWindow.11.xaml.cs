@@ -129,8 +129,8 @@ namespace GUI.View
         internal Grid 라이브뷰;
         internal Grid Live_Data_Frame;
         /// <summary>
-        /// The layer canvases are added to Live_View in this order. Later layers draw on top, so
-        /// zones cover the points and points cover the background.
+        /// The layer canvases sit over Live_View in Live_Data_Frame, in this order. Later layers
+        /// draw on top, so zones cover the points and points cover the background.
         /// </summary>
         internal Canvas Live_View;
         internal Canvas Live_Viewer_Fov;
@@ -1083,6 +1083,13 @@ namespace GUI.View
             Viewer_LayerMenu.Background = Brushes.White;
             // The zone layers are raised to 3 (5 while edited); the menu stays above them.
             Panel.SetZIndex(Viewer_LayerMenu, 10);
+            // UpdateGridLabelLayout places the distance labels as 48 x 13 boxes.
+            foreach (TextBlock label in new[] { Grid_XTop0, Grid_XTop1, Grid_XTop2, Grid_XTop3, Grid_XTop4, Grid_XBottom0, Grid_XBottom1, Grid_XBottom2, Grid_XBottom3, Grid_XBottom4, Grid_YLeft0, Grid_YLeft1, Grid_YLeft2, Grid_YRight0, Grid_YRight1, Grid_YRight2 })
+            {
+                label.Width = 48;
+                label.Height = 13;
+                label.TextAlignment = TextAlignment.Center;
+            }
 
             // 아래: 감지 영역 편집과 자동 생성
             Cell(영역저장하기, 1, 1).Height = 146;
@@ -1131,6 +1138,9 @@ namespace GUI.View
             OnboardingCard.Padding = new Thickness(16);
             OnboardingSkip_Btn.Content = "건너뛰기";
             OnboardingPrevious_Btn.Content = "이전";
+            // The card's height is measured at its fixed width, so the step texts wrap.
+            foreach (TextBlock text in new[] { OnboardingTitleText, OnboardingDescriptionText, OnboardingHintText })
+                text.TextWrapping = TextWrapping.Wrap;
 
             Reset_bar();
             EndZoneEdit(true);
