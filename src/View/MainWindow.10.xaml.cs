@@ -730,12 +730,12 @@ namespace GUI.View {
             Rect? targetRect,
             double overlayWidth,
             double overlayHeight) {
-            // The card width is the overlay width minus 44, kept between the two constants, and
-            // its height is measured at that width. The Max(1) keeps the centring arithmetic from
-            // using a zero height.
+            // The card width is the overlay width minus 44, kept between the card's minimum and
+            // maximum widths, and its height is measured at that width. The Max(1) keeps the
+            // centring arithmetic from using a zero height.
             double width = Math.Min(
-                AutoZoneLowerInnerMaxHeight,
-                Math.Max(AutoZoneBeamEnvelopeExtension, overlayWidth - 44));
+                OnboardingCardMaxWidth,
+                Math.Max(OnboardingCardMinWidth, overlayWidth - 44));
             OnboardingCard.Width = width;
             OnboardingCard.Measure(new Size(width, double.PositiveInfinity));
             double height = Math.Max(1, OnboardingCard.DesiredSize.Height);
@@ -879,12 +879,14 @@ namespace GUI.View {
 
         //1번 감지영역 저장된 버튼
         private void Zone_Saved_Btn_1_Click(object sender, RoutedEventArgs e) {
-            // int.Parse throws on empty or non-numeric input, which happens before any model value
-            // is written, so an error leaves the earlier values intact.
-            Mymodel.Zone_Left = int.Parse(x1_Value.Text);
-            Mymodel.Zone_Top = int.Parse(y1_Value.Text);
-            Mymodel.Zone_Right= int.Parse(x2_Value.Text);
-            Mymodel.Zone_Bottom = int.Parse(y2_Value.Text);
+            // All four boxes are read before the model is touched, so a box that is empty or not
+            // an integer leaves the zone as it was and the edit open.
+            if (!TryReadZoneInputValues(out int left, out int top, out int right, out int bottom))
+                return;
+            Mymodel.Zone_Left = left;
+            Mymodel.Zone_Top = top;
+            Mymodel.Zone_Right= right;
+            Mymodel.Zone_Bottom = bottom;
 
            
             // The arguments are passed left, right, top, bottom, matching Zone_Maker's parameter

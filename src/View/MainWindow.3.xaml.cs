@@ -305,8 +305,11 @@ namespace GUI.View
 
             double x = e.GetPosition(DetectObj_RangeCanvas).X;
             int clickedValue = DetectObjValueFromPoint(x);
-            // The nearer thumb moves to the click. On a tie, the minimum thumb moves.
-            bool isMinimumThumb = Math.Abs(clickedValue - minValue) <= Math.Abs(clickedValue - maxValue);
+            // The nearer thumb moves to the click. On a tie, the minimum thumb moves, unless both
+            // thumbs sit together and the click is to their right.
+            bool isMinimumThumb = minValue == maxValue
+                ? clickedValue <= minValue
+                : Math.Abs(clickedValue - minValue) <= Math.Abs(clickedValue - maxValue);
             SetDetectObjRangeValue(isMinimumThumb, clickedValue);
         }
 

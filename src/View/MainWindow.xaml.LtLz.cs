@@ -13,12 +13,14 @@ namespace GUI.View
     {
         private void Zone_Saved_Btn_2_Click(object sender, RoutedEventArgs e)
         {
-            // int.Parse throws if a box is empty or not an integer. Nothing is written to the
-            // model after the first failing field.
-            Mymodel.Zone_Left_2 = int.Parse(x1_Value.Text);
-            Mymodel.Zone_Top_2 = int.Parse(y1_Value.Text);
-            Mymodel.Zone_Right_2 = int.Parse(x2_Value.Text);
-            Mymodel.Zone_Bottom_2 = int.Parse(y2_Value.Text);
+            // All four boxes are read before the model is touched, so a box that is empty or not
+            // an integer leaves the zone as it was and the edit open.
+            if (!TryReadZoneInputValues(out int left, out int top, out int right, out int bottom))
+                return;
+            Mymodel.Zone_Left_2 = left;
+            Mymodel.Zone_Top_2 = top;
+            Mymodel.Zone_Right_2 = right;
+            Mymodel.Zone_Bottom_2 = bottom;
             // This draws from the just-parsed model values, so it must run before the text boxes
             // are reset to "0".
             Zone_Maker(Mymodel.Zone_Left_2, Mymodel.Zone_Right_2, Mymodel.Zone_Top_2, Mymodel.Zone_Bottom_2, Live_Viewer_Zone_2, rect2, Brushes.DodgerBlue);
@@ -69,10 +71,12 @@ namespace GUI.View
         }
         private void Zone_Saved_Btn_3_Click(object sender, RoutedEventArgs e)
         {
-            Mymodel.Zone_Left_3 = int.Parse(x1_Value.Text);
-            Mymodel.Zone_Top_3 = int.Parse(y1_Value.Text);
-            Mymodel.Zone_Right_3 = int.Parse(x2_Value.Text);
-            Mymodel.Zone_Bottom_3 = int.Parse(y2_Value.Text);
+            if (!TryReadZoneInputValues(out int left, out int top, out int right, out int bottom))
+                return;
+            Mymodel.Zone_Left_3 = left;
+            Mymodel.Zone_Top_3 = top;
+            Mymodel.Zone_Right_3 = right;
+            Mymodel.Zone_Bottom_3 = bottom;
             Zone_Maker(Mymodel.Zone_Left_3, Mymodel.Zone_Right_3, Mymodel.Zone_Top_3, Mymodel.Zone_Bottom_3, Live_Viewer_Zone_3, rect3, Brushes.LightSkyBlue);
 
             // textbox 초기화
@@ -118,10 +122,12 @@ namespace GUI.View
         }
         private void Zone_Saved_Btn_4_Click(object sender, RoutedEventArgs e)
         {
-            Mymodel.Zone_Left_4 = int.Parse(x1_Value.Text);
-            Mymodel.Zone_Top_4 = int.Parse(y1_Value.Text);
-            Mymodel.Zone_Right_4 = int.Parse(x2_Value.Text);
-            Mymodel.Zone_Bottom_4 = int.Parse(y2_Value.Text);
+            if (!TryReadZoneInputValues(out int left, out int top, out int right, out int bottom))
+                return;
+            Mymodel.Zone_Left_4 = left;
+            Mymodel.Zone_Top_4 = top;
+            Mymodel.Zone_Right_4 = right;
+            Mymodel.Zone_Bottom_4 = bottom;
             Zone_Maker(Mymodel.Zone_Left_4, Mymodel.Zone_Right_4, Mymodel.Zone_Top_4, Mymodel.Zone_Bottom_4, Live_Viewer_Zone_4, rect4, Brushes.PaleTurquoise);
 
             // textbox 초기화
@@ -445,6 +451,21 @@ namespace GUI.View
             y1_Value.Text = top.ToString();
             x2_Value.Text = right.ToString();
             y2_Value.Text = bottom.ToString();
+        }
+
+        /// <summary>
+        /// Reads the four coordinate boxes in the same left, top, right, bottom order. When one is
+        /// empty or not an integer, the user is told and false is returned.
+        /// </summary>
+        private bool TryReadZoneInputValues(out int left, out int top, out int right, out int bottom)
+        {
+            top = right = bottom = 0;
+            if (int.TryParse(x1_Value.Text, out left) && int.TryParse(y1_Value.Text, out top) &&
+                int.TryParse(x2_Value.Text, out right) && int.TryParse(y2_Value.Text, out bottom))
+                return true;
+
+            ShowModalMessageBoxAsync("영역 좌표는 정수로 입력해 주세요.");
+            return false;
         }
 
         internal void RedrawZoneForEdit(int zoneIndex)

@@ -173,6 +173,8 @@ namespace GUI.View
         const double OnboardingTargetPadding = 7.0;
         const double OnboardingCardMargin = 22.0;
         const double OnboardingCardGap = 16.0;
+        const double OnboardingCardMinWidth = 300.0;
+        const double OnboardingCardMaxWidth = 380.0;
         bool isOnboardingOpen;
         const int DetectObjectRangeMin = 0;
         const int DetectObjectRangeMax = 255;

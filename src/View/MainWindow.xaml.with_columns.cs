@@ -553,14 +553,6 @@ namespace GUI.View
                 depths.Add(point.Depth);
             }
 
-            // With no obstacle in or near the band, no candidate is made. The open space beyond
-            // the last obstacle up to depthMax is never added here either, since candidates are
-            // only emitted when an obstacle closes a run.
-            if (depths.Count == 0)
-            {
-                return;
-            }
-
             depths.Sort();
             double segmentStart = depthMin;
             foreach (double depth in depths)
@@ -587,6 +579,16 @@ namespace GUI.View
                     segmentStart = nextSegmentStart;
                 }
             }
+
+            // The open run after the last obstacle, or the whole band when none is near, ends at
+            // depthMax.
+            TryAddAutoZoneEmptyRectCandidate(
+                candidates,
+                candidateKeys,
+                segmentStart,
+                band.LateralMin,
+                depthMax,
+                band.LateralMax);
         }
 
         private static void TryAddAutoZoneEmptyRectCandidate(
