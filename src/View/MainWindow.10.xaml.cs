@@ -881,12 +881,9 @@ namespace GUI.View {
         private void Zone_Saved_Btn_1_Click(object sender, RoutedEventArgs e) {
             // All four boxes are read before the model is touched, so a box that is empty or not
             // an integer leaves the zone as it was and the edit open.
-            if (!TryReadZoneInputValues(out int left, out int top, out int right, out int bottom))
+            if (!TryReadZoneInputValues(out AutoZoneRect zone))
                 return;
-            Mymodel.Zone_Left = left;
-            Mymodel.Zone_Top = top;
-            Mymodel.Zone_Right= right;
-            Mymodel.Zone_Bottom = bottom;
+            SetZoneModelValue(1, zone);
 
            
             // The arguments are passed left, right, top, bottom, matching Zone_Maker's parameter

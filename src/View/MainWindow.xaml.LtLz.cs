@@ -15,12 +15,9 @@ namespace GUI.View
         {
             // All four boxes are read before the model is touched, so a box that is empty or not
             // an integer leaves the zone as it was and the edit open.
-            if (!TryReadZoneInputValues(out int left, out int top, out int right, out int bottom))
+            if (!TryReadZoneInputValues(out AutoZoneRect zone))
                 return;
-            Mymodel.Zone_Left_2 = left;
-            Mymodel.Zone_Top_2 = top;
-            Mymodel.Zone_Right_2 = right;
-            Mymodel.Zone_Bottom_2 = bottom;
+            SetZoneModelValue(2, zone);
             // This draws from the just-parsed model values, so it must run before the text boxes
             // are reset to "0".
             Zone_Maker(Mymodel.Zone_Left_2, Mymodel.Zone_Right_2, Mymodel.Zone_Top_2, Mymodel.Zone_Bottom_2, Live_Viewer_Zone_2, rect2, Brushes.DodgerBlue);
@@ -71,12 +68,9 @@ namespace GUI.View
         }
         private void Zone_Saved_Btn_3_Click(object sender, RoutedEventArgs e)
         {
-            if (!TryReadZoneInputValues(out int left, out int top, out int right, out int bottom))
+            if (!TryReadZoneInputValues(out AutoZoneRect zone))
                 return;
-            Mymodel.Zone_Left_3 = left;
-            Mymodel.Zone_Top_3 = top;
-            Mymodel.Zone_Right_3 = right;
-            Mymodel.Zone_Bottom_3 = bottom;
+            SetZoneModelValue(3, zone);
             Zone_Maker(Mymodel.Zone_Left_3, Mymodel.Zone_Right_3, Mymodel.Zone_Top_3, Mymodel.Zone_Bottom_3, Live_Viewer_Zone_3, rect3, Brushes.LightSkyBlue);
 
             // textbox 초기화
@@ -122,12 +116,9 @@ namespace GUI.View
         }
         private void Zone_Saved_Btn_4_Click(object sender, RoutedEventArgs e)
         {
-            if (!TryReadZoneInputValues(out int left, out int top, out int right, out int bottom))
+            if (!TryReadZoneInputValues(out AutoZoneRect zone))
                 return;
-            Mymodel.Zone_Left_4 = left;
-            Mymodel.Zone_Top_4 = top;
-            Mymodel.Zone_Right_4 = right;
-            Mymodel.Zone_Bottom_4 = bottom;
+            SetZoneModelValue(4, zone);
             Zone_Maker(Mymodel.Zone_Left_4, Mymodel.Zone_Right_4, Mymodel.Zone_Top_4, Mymodel.Zone_Bottom_4, Live_Viewer_Zone_4, rect4, Brushes.PaleTurquoise);
 
             // textbox 초기화
@@ -454,14 +445,17 @@ namespace GUI.View
         }
 
         /// <summary>
-        /// Reads the four coordinate boxes in the same left, top, right, bottom order. When one is
-        /// empty or not an integer, the user is told and false is returned.
+        /// Reads the four coordinate boxes, in the order SetZoneInputValues fills them, into a
+        /// rectangle for SetZoneModelValue. When one is empty or not an integer, the user is told
+        /// and false is returned.
         /// </summary>
-        private bool TryReadZoneInputValues(out int left, out int top, out int right, out int bottom)
+        private bool TryReadZoneInputValues(out AutoZoneRect zone)
         {
-            top = right = bottom = 0;
-            if (int.TryParse(x1_Value.Text, out left) && int.TryParse(y1_Value.Text, out top) &&
-                int.TryParse(x2_Value.Text, out right) && int.TryParse(y2_Value.Text, out bottom))
+            int top = 0, right = 0, bottom = 0;
+            bool parsed = int.TryParse(x1_Value.Text, out int left) && int.TryParse(y1_Value.Text, out top) &&
+                int.TryParse(x2_Value.Text, out right) && int.TryParse(y2_Value.Text, out bottom);
+            zone = new AutoZoneRect(left, top, right, bottom);
+            if (parsed)
                 return true;
 
             ShowModalMessageBoxAsync("영역 좌표는 정수로 입력해 주세요.");
