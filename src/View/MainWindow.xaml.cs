@@ -21,7 +21,7 @@ using System.Runtime.CompilerServices;
 namespace GUI.View
 {
     /// <summary>
-    /// Interaction logic for MainWindow.xaml
+    /// The console's main window; InitializeComponent builds its UI in code.
     /// </summary>
     public partial class MainWindow : Window
     {

@@ -13,9 +13,6 @@ using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace GUI.View
 {
-    /// <summary>
-    /// MainWindow.xaml에 대한 상호 작용 논리
-    /// </summary>
     public partial class MainWindow : Window
     {
         /// <summary>

@@ -15,9 +15,6 @@ using GUI.Model;
 
 namespace GUI.View
 {
-    /// <summary>
-    /// MainWindow.xaml에 대한 상호 작용 논리
-    /// </summary>
     public partial class MainWindow : Window
     {
 

@@ -24,9 +24,6 @@ using Clipboard = System.Windows.Clipboard;
 
 namespace GUI.View
 {
-    /// <summary>
-    /// Interaction logic for MainWindow.xaml
-    /// </summary>
     public partial class MainWindow : Window
     {
         /// <summary>

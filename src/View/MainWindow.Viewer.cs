@@ -16,9 +16,6 @@ using Point = System.Windows.Point;
 
 namespace GUI.View
 {
-    /// <summary>
-    /// MainWindow.xaml에 대한 상호 작용 논리
-    /// </summary>
     public partial class MainWindow : Window
     {
         private string Install_Postion = "Left";

@@ -14,9 +14,6 @@ using Ink = System.Windows.Ink;
 
 namespace GUI.View
 {
-    /// <summary>
-    /// MainWindow.xaml에 대한 상호 작용 논리
-    /// </summary>
     public partial class MainWindow : Window
     {
 

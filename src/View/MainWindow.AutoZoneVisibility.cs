@@ -6,9 +6,6 @@ using System.Windows;
 
 namespace GUI.View
 {
-    /// <summary>
-    /// MainWindow.xaml에 대한 상호 작용 논리
-    /// </summary>
     public partial class MainWindow : Window
     {
         /// <summary>

@@ -20,9 +20,6 @@ using Microsoft.Win32;
 
 namespace GUI.View
 {
-    /// <summary>
-    /// MainWindow.xaml에 대한 상호 작용 논리
-    /// </summary>
     public partial class MainWindow : Window
     {
         #region Initial Auto Fit
