@@ -537,7 +537,7 @@ namespace GUI.Model
 
         /// <summary>
         /// Places each beam's return in the live view: r = distance * ScaleFactor, screen x from
-        /// get_y_table and screen y from get_x_table, offset by the install position.
+        /// get_x_table and screen y from get_y_table, offset by the install position.
         /// </summary>
         public void RedrawLiveFrame(byte[] buffer)
         {
@@ -558,7 +558,7 @@ namespace GUI.Model
                     continue;
 
                 double r = distance * ScaleFactor;
-                Point point = new Point(xy_table.get_y_table(i) * r + xOffset, xy_table.get_x_table(i) * r + yOffset);
+                Point point = new Point(xy_table.get_x_table(i) * r + xOffset, xy_table.get_y_table(i) * r + yOffset);
                 fan.Add(point);
                 if (point.X > 0 && point.Y > 0 && point.X < width && point.Y < height)
                     points.Add(point);

@@ -40,12 +40,12 @@ namespace GUI.Model
             }
         }
 
-        public static double get_y_table(int index)
+        public static double get_x_table(int index)
         {
             return x_table[index];
         }
 
-        public static double get_x_table(int index)
+        public static double get_y_table(int index)
         {
             return y_table[index];
         }

@@ -144,15 +144,14 @@ namespace GUI.View
                 double rawX = unitX * workingDist;
                 double rawY = unitY * workingDist;
 
-                // Sensor X and Y are swapped on screen: the sensor Y becomes canvas X and the
-                // sensor X becomes canvas Y. The swapped pair is also what is stored for
-                // clustering, so the cluster boxes line up with the dots.
-                double canvasX = rawY * Mymodel.ScaleFactor + xOffset;
-                double canvasY = rawX * Mymodel.ScaleFactor + yOffset;
+                // The same point is stored for clustering, so the cluster boxes line up with the
+                // dots.
+                double canvasX = rawX * Mymodel.ScaleFactor + xOffset;
+                double canvasY = rawY * Mymodel.ScaleFactor + yOffset;
 
                 // Points are recorded for clustering before the bounds check, so objects partly
                 // off screen still form clusters and boxes.
-                offsetPoints.Add(new BackgroundOffsetPoint(i, new Point(rawY, rawX), new Point(canvasX, canvasY)));
+                offsetPoints.Add(new BackgroundOffsetPoint(i, new Point(rawX, rawY), new Point(canvasX, canvasY)));
 
                 // Off-screen points use no dot, so dotIndex counts only drawn dots and the dots
                 // left over are hidden below.

@@ -122,11 +122,9 @@ namespace GUI.View
                     continue;
                 }
 
-                // The screen x comes from get_y_table and the screen y from get_x_table. The
-                // view's axes are swapped relative to the table's naming, and the fit must match
-                // how frames are drawn.
-                double x = xy_table.get_y_table(index) * distance;
-                double y = xy_table.get_x_table(index) * distance;
+                // The fit must match how frames are drawn.
+                double x = xy_table.get_x_table(index) * distance;
+                double y = xy_table.get_y_table(index) * distance;
                 // Points that would fall off an edge the origin already sits on are skipped. Such
                 // a point can never be brought into view by scaling, so letting it vote would only
                 // shrink the fit.

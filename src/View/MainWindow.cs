@@ -462,23 +462,20 @@ namespace GUI.View
                 if (raw_value > 0 && raw_value < 65000)
                 {
                     raw_scaled = raw_value * Mymodel.ScaleFactor;
-                    // realX and realY are swapped relative to screen axes. realY is used as the
-                    // canvas left coordinate and checked against the width; realX is used as the
-                    // top coordinate and checked against the height.
                     var realX =
-                        xy_table.get_x_table(i) * raw_scaled + live_view_offset_y;
+                        xy_table.get_x_table(i) * raw_scaled + live_view_offset_x;
                     var realY =
-                        xy_table.get_y_table(i) * raw_scaled + live_view_offset_x;
+                        xy_table.get_y_table(i) * raw_scaled + live_view_offset_y;
 
                     // Only points strictly inside the view get a dot, so visibleCount never goes
                     // past the number of beams and stays within the pool.
-                    if (realY > 0 && realX > 0 && realY < previousWidth && realX < previousHeight)
+                    if (realX > 0 && realY > 0 && realX < previousWidth && realY < previousHeight)
                     {
                         Ellipse dot = backgroundDotPool[visibleCount++];
                         // A shift of 1.2 is half of BackgroundDotSize (2.4), which centres the dot
                         // on the point.
-                        Canvas.SetLeft(dot, realY - 1.2);
-                        Canvas.SetTop(dot, realX - 1.2);
+                        Canvas.SetLeft(dot, realX - 1.2);
+                        Canvas.SetTop(dot, realY - 1.2);
 
                         if (dot.Visibility != Visibility.Visible)
                         {

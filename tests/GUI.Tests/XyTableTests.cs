@@ -12,17 +12,17 @@ namespace GUI.Tests
 
             // Top left: beam 0 at 270 degrees, the last beam at 0.
             xy_table.Init_Sin_Cos_Table(0, InstallPositionHelper.TopLeft);
-            Assert.Equal(0, xy_table.get_y_table(0), 6);
-            Assert.Equal(-1, xy_table.get_x_table(0), 6);
-            Assert.Equal(1, xy_table.get_y_table(last), 6);
-            Assert.Equal(0, xy_table.get_x_table(last), 6);
+            Assert.Equal(0, xy_table.get_x_table(0), 6);
+            Assert.Equal(-1, xy_table.get_y_table(0), 6);
+            Assert.Equal(1, xy_table.get_x_table(last), 6);
+            Assert.Equal(0, xy_table.get_y_table(last), 6);
 
             // Middle right turns every beam by 180 degrees, a tilt of 90 by a further 90.
             xy_table.Init_Sin_Cos_Table(90, InstallPositionHelper.MiddleRight);
-            Assert.Equal(-1, xy_table.get_y_table(0), 6);
-            Assert.Equal(0, xy_table.get_x_table(0), 6);
-            Assert.Equal(0, xy_table.get_y_table(last), 6);
-            Assert.Equal(-1, xy_table.get_x_table(last), 6);
+            Assert.Equal(-1, xy_table.get_x_table(0), 6);
+            Assert.Equal(0, xy_table.get_y_table(0), 6);
+            Assert.Equal(0, xy_table.get_x_table(last), 6);
+            Assert.Equal(-1, xy_table.get_y_table(last), 6);
         }
 
         [Theory]
