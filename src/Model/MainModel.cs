@@ -516,7 +516,7 @@ namespace GUI.Model
                         break;
                     default:
                         window?.Make_Background_Info(frame);
-                        window?.Background(frame);
+                        window?.RenderBackground(frame);
                         viewModel.Debug_Value = command == MainViewModel.BACKGROUND_LOAD ? "저장된 설정을 불러왔습니다." : "기준 배경을 저장했습니다.";
                         break;
                 }

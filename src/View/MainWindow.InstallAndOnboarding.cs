@@ -118,7 +118,7 @@ namespace GUI.View {
             // both are drawn from it.
             xy_table.Init_Sin_Cos_Table(degree, Install_Postion);
             UpdateDetectionCone();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         //감지 영역
@@ -337,7 +337,7 @@ namespace GUI.View {
             ShowInstallMiniMarker(Install_bar, Sensor_Position);
             ShowLiveSensorMarker(Live_Frame_Sensor_TopLeft);
             UpdateGridLines();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         //중앙 윗 부분 센서 선택 버튼 누를 경우
@@ -346,7 +346,7 @@ namespace GUI.View {
             ShowInstallMiniMarker(Install_Center_bar, Sensor_Position_Center);
             ShowLiveSensorMarker(Live_Frame_Sensor_TopCenter);
             UpdateGridLines();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         //오른쪽 윗 부분 센서 선택 버튼 누를 경우
@@ -355,7 +355,7 @@ namespace GUI.View {
             ShowInstallMiniMarker(Install_Right_bar, Sensor_Position_Right);
             ShowLiveSensorMarker(Live_Frame_Sensor_TopRight);
             UpdateGridLines();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         //왼쪽 윗 벽 부분 센서 파트
@@ -364,7 +364,7 @@ namespace GUI.View {
             ShowInstallMiniMarker(Install_MiddleLeft_bar, Sensor_Position_MiddleLeft);
             ShowLiveSensorMarker(Live_Frame_Sensor_MiddleLeft);
             UpdateGridLines();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         //오른쪽 윗 벽 부분 센서 파트
@@ -373,7 +373,7 @@ namespace GUI.View {
             ShowInstallMiniMarker(Install_MiddleRight_bar, Sensor_Position_MiddleRight);
             ShowLiveSensorMarker(Live_Frame_Sensor_MiddleRight);
             UpdateGridLines();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         //왼쪽 밑 부분 센서 선택버튼 누를 경우
@@ -382,7 +382,7 @@ namespace GUI.View {
             ShowInstallMiniMarker(Install_BottomLeft_bar, Sensor_Position_BottomLeft);
             ShowLiveSensorMarker(Live_Frame_Sensor_BottomLeft);
             UpdateGridLines();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         //중앙 밑 부분 센서 선택 버튼 누를 경우
@@ -391,7 +391,7 @@ namespace GUI.View {
             ShowInstallMiniMarker(Install_BottomCenter_bar, Sensor_Position_BottomCenter);
             ShowLiveSensorMarker(Live_Frame_Sensor_BottomCenter);
             UpdateGridLines();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         //오른쪽 밑 부분 센서 선택 버튼 누를 경우
@@ -400,7 +400,7 @@ namespace GUI.View {
             ShowInstallMiniMarker(Install_BottomRight_bar, Sensor_Position_BottomRight);
             ShowLiveSensorMarker(Live_Frame_Sensor_BottomRight);
             UpdateGridLines();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         /// <summary>

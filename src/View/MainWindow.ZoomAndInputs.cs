@@ -240,7 +240,7 @@ namespace GUI.View
             Zone_Maker(zone_left_2, zone_right_2, zone_top_2, zone_bottom_2, Live_Viewer_Zone_2, rect2, Brushes.DodgerBlue);
             Zone_Maker(zone_left_3, zone_right_3, zone_top_3, zone_bottom_3, Live_Viewer_Zone_3, rect3, Brushes.LightSkyBlue);
             Zone_Maker(zone_left_4, zone_right_4, zone_top_4, zone_bottom_4, Live_Viewer_Zone_4, rect4, Brushes.PaleTurquoise);
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         private void SyncZoomSlider()
@@ -774,7 +774,7 @@ namespace GUI.View
                 hasInstallDegreePreview = false;
                 xy_table.Init_Sin_Cos_Table(viewModel.INSTALL_DEGREE, Install_Postion);
                 UpdateDetectionCone();
-                Background(BackGround_Buffer);
+                RenderBackground(BackGround_Buffer);
             }
         }
 
@@ -944,7 +944,7 @@ namespace GUI.View
             // redrawn, since both are drawn using it.
             xy_table.Init_Sin_Cos_Table(degree, Install_Postion);
             UpdateDetectionCone();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
             viewModel.Install_Degree_Save();
         }
 
@@ -965,7 +965,7 @@ namespace GUI.View
             SetInstallDegreeText(viewModel.INSTALL_DEGREE);
             xy_table.Init_Sin_Cos_Table(viewModel.INSTALL_DEGREE, Install_Postion);
             UpdateDetectionCone();
-            Background(BackGround_Buffer);
+            RenderBackground(BackGround_Buffer);
         }
 
         private bool TryCalculateAutoBandZones(

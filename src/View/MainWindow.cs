@@ -422,7 +422,7 @@ namespace GUI.View
         /// Draws the saved background scan as pooled dots. A call from a worker thread blocks until
         /// the UI thread has drawn it.
         /// </summary>
-        public void Background(byte[] buffer)
+        public void RenderBackground(byte[] buffer)
         {
             if (buffer == null)
             {
@@ -431,7 +431,7 @@ namespace GUI.View
 
             if (!Dispatcher.CheckAccess())
             {
-                Dispatcher.Invoke(new Action(() => Background(buffer)));
+                Dispatcher.Invoke(new Action(() => RenderBackground(buffer)));
                 return;
             }
 
