@@ -138,7 +138,7 @@ namespace GUI.View
 
                 // Each valid reading is pushed 200 units further along its beam before plotting.
                 // For example, a reading of 1000 is drawn at 1200.
-                double workingDist = sourceDist + 200.0;
+                double workingDist = sourceDist + BackgroundOffsetDistance;
                 double unitX = Model.xy_table.get_x_table(i);
                 double unitY = Model.xy_table.get_y_table(i);
                 double rawX = unitX * workingDist;
@@ -219,14 +219,14 @@ namespace GUI.View
             {
                 // Screen boxes get a further 7 pixel margin per side, and Math.Max keeps each box
                 // at least 12 pixels, so a thin run stays visible at any zoom.
-                double left = clusterBox.Left * Mymodel.ScaleFactor + xOffset - 7;
-                double top = clusterBox.Top * Mymodel.ScaleFactor + yOffset - 7;
+                double left = clusterBox.Left * Mymodel.ScaleFactor + xOffset - BackgroundOffsetClusterBoxPadding;
+                double top = clusterBox.Top * Mymodel.ScaleFactor + yOffset - BackgroundOffsetClusterBoxPadding;
                 double width = Math.Max(
-                    12,
-                    clusterBox.Width * Mymodel.ScaleFactor + 7 * 2);
+                    BackgroundOffsetClusterMinimumBoxSize,
+                    clusterBox.Width * Mymodel.ScaleFactor + BackgroundOffsetClusterBoxPadding * 2);
                 double height = Math.Max(
-                    12,
-                    clusterBox.Height * Mymodel.ScaleFactor + 7 * 2);
+                    BackgroundOffsetClusterMinimumBoxSize,
+                    clusterBox.Height * Mymodel.ScaleFactor + BackgroundOffsetClusterBoxPadding * 2);
 
                 Rectangle rect = backgroundOffsetClusterBoxPool[clusterBoxIndex++];
                 rect.Width = width;
@@ -384,17 +384,17 @@ namespace GUI.View
         {
             IList<BackgroundOffsetPoint> cluster = run.Points;
             // Runs of fewer than three points get no box, so isolated pairs are not outlined.
-            if (cluster == null || cluster.Count < 3 || clusterBoxes == null)
+            if (cluster == null || cluster.Count < BackgroundOffsetClusterMinimumPointCount || clusterBoxes == null)
             {
                 return;
             }
 
             // Each box is padded by 150 sensor units on every side, matching the single-step
             // connection distance.
-            double left = cluster.Min(point => point.SensorPoint.X) - 150;
-            double right = cluster.Max(point => point.SensorPoint.X) + 150;
-            double top = cluster.Min(point => point.SensorPoint.Y) - 150;
-            double bottom = cluster.Max(point => point.SensorPoint.Y) + 150;
+            double left = cluster.Min(point => point.SensorPoint.X) - BackgroundOffsetClusterExpansion;
+            double right = cluster.Max(point => point.SensorPoint.X) + BackgroundOffsetClusterExpansion;
+            double top = cluster.Min(point => point.SensorPoint.Y) - BackgroundOffsetClusterExpansion;
+            double bottom = cluster.Max(point => point.SensorPoint.Y) + BackgroundOffsetClusterExpansion;
 
             clusterBoxes.Add(new BackgroundOffsetClusterBox(
                 new Rect(left, top, right - left, bottom - top),
@@ -470,7 +470,7 @@ namespace GUI.View
 
             // Boxes merge only when their centres are within 250 sensor units. For example,
             // centres at (0,0) and (150,200) are exactly 250 apart and still merge.
-            return deltaX * deltaX + deltaY * deltaY <= 250.0 * 250.0;
+            return deltaX * deltaX + deltaY * deltaY <= BackgroundOffsetClusterBoxMergeDistance * BackgroundOffsetClusterBoxMergeDistance;
         }
 
         private static BackgroundOffsetClusterBox CreateBackgroundClusterBoxUnion(
@@ -516,7 +516,7 @@ namespace GUI.View
             // Only the next beam or the one after it can connect, so one missed beam is bridged
             // but two are not. Points are expected in rising beam order; an equal or falling index
             // always breaks the cluster.
-            if (beamGap < 1 || beamGap > 2)
+            if (beamGap < 1 || beamGap > BackgroundOffsetClusterMaxBeamGap)
             {
                 return false;
             }
@@ -525,7 +525,7 @@ namespace GUI.View
             double deltaY = nextY - previousY;
             // The allowed gap grows with the beam gap. One beam step allows 150 sensor units, a
             // step of two allows 300, compared as squared distances to avoid a square root.
-            double allowedDistance = 150.0 * beamGap;
+            double allowedDistance = BackgroundOffsetClusterMaxPointGap * beamGap;
             return deltaX * deltaX + deltaY * deltaY <= allowedDistance * allowedDistance;
         }
 
@@ -745,7 +745,8 @@ namespace GUI.View
             double installDegree = GetCurrentInstallDegree();
             double originX = InstallPositionHelper.GetXOffset(Install_Postion, width);
             double originY = InstallPositionHelper.GetYOffset(Install_Postion, height);
-            double radius = Math.Sqrt(width * width + height * height) * BackgroundOffsetClusterAxisDominanceRatio;
+            // 1.35 times the view's diagonal reaches past every corner from any origin.
+            double radius = Math.Sqrt(width * width + height * height) * 1.35;
             // Drawing at most 72 edge points keeps the cone path small while following the beam
             // fan.
             int sampleCount = Math.Min(MainModel.beam_value - 1, 72);
