@@ -235,12 +235,12 @@ namespace GUI.View
         {
             while (angleDegree > 180)
             {
-                angleDegree -= InstallDegreeMax;
+                angleDegree -= 360;
             }
 
             while (angleDegree < -180)
             {
-                angleDegree += InstallDegreeMax;
+                angleDegree += 360;
             }
 
             return angleDegree;
@@ -250,7 +250,7 @@ namespace GUI.View
         {
             // This snaps to a multiple of 10. Math.Round uses round-half-to-even, so 47 becomes
             // 50, 45 becomes 40 and 55 becomes 60.
-            return (int)(Math.Round(value / AutoZoneFrontHalfAngleDegree) * AutoZoneFrontHalfAngleDegree);
+            return (int)(Math.Round(value / AutoZoneRoundUnit) * AutoZoneRoundUnit);
         }
 
         private bool TryCalculateAutoInstallDegree(
@@ -331,7 +331,7 @@ namespace GUI.View
 
             // The coarse pass covers the whole allowed range in 0.25° steps. bestCandidate starts
             // empty and is filled only by candidates under maxAllowedSpread.
-            TryFindBestAutoCalibrateCandidate(windows, searchMinDegree, searchMaxDegree, 0.25, currentDegree, angleStep, angleOffset, maxAllowedSpread, ref bestCandidate);
+            TryFindBestAutoCalibrateCandidate(windows, searchMinDegree, searchMaxDegree, AutoCalibrateYCoarseStepDegree, currentDegree, angleStep, angleOffset, maxAllowedSpread, ref bestCandidate);
             if (!bestCandidate.IsValid)
             {
                 // {0} is filled with spreadLabel by the string.Format below. spreadLabel still
@@ -348,9 +348,9 @@ namespace GUI.View
             // The fine pass refines ±1° around the coarse result in 0.05° steps, limited to the
             // allowed range. bestCandidate is passed in, so the coarse result survives unless a
             // fine step beats it.
-            double fineStart = Math.Max(minDegree, bestCandidate.Degree - 1);
-            double fineEnd = Math.Min(maxDegree, bestCandidate.Degree + 1);
-            TryFindBestAutoCalibrateCandidate(windows, fineStart, fineEnd, 0.05, currentDegree, angleStep, angleOffset, maxAllowedSpread, ref bestCandidate);
+            double fineStart = Math.Max(minDegree, bestCandidate.Degree - AutoCalibrateYFineRangeDegree);
+            double fineEnd = Math.Min(maxDegree, bestCandidate.Degree + AutoCalibrateYFineRangeDegree);
+            TryFindBestAutoCalibrateCandidate(windows, fineStart, fineEnd, AutoCalibrateYFineStepDegree, currentDegree, angleStep, angleOffset, maxAllowedSpread, ref bestCandidate);
             if (bestCandidate.Spread > maxAllowedSpread)
             {
                 spreadLabel = GetAutoCalibrateSpreadLabel(bestCandidate.UseXSpread);
@@ -389,7 +389,7 @@ namespace GUI.View
             {
                 // 기준면이 센서 바로 앞에 보이는 Left/Right/Bottom 계열은 상한 20도 정책을 유지한다.
                 minDegree = AutoCalibrateCornerSearchMinDegree;
-                maxDegree = 20;
+                maxDegree = AutoCalibrateCornerSearchMaxDegree;
                 return true;
             }
 
@@ -411,10 +411,10 @@ namespace GUI.View
             if (installPosition == "Left" || installPosition == "Right" || installPosition == "BottomLeft" || installPosition == "BottomRight")
             {
                 // Corner positions allow a spread of 120, and all other positions allow 80.
-                return 120;
+                return AutoCalibrateCornerMaxSpread;
             }
 
-            return 80;
+            return AutoCalibrateCenterMaxSpread;
         }
 
         private static bool UsesAutoCalibrateXSpread(string installPosition)
@@ -485,7 +485,7 @@ namespace GUI.View
             // 4.4478 is roughly 3 × 1.4826, which turns the median absolute deviation into about
             // three standard deviations. The result is then clamped to 5..120, so a near-perfect
             // surface still accepts small noise and a noisy scan cannot accept everything.
-            double acceptedResidual = Clamp(4.4478 * residualMedian, 5, 120);
+            double acceptedResidual = Clamp(4.4478 * residualMedian, AutoCalibrateYOutlierMinThreshold, AutoCalibrateYOutlierMaxThreshold);
 
             List<double> candidateRun = new List<double>();
             List<double> bestRun = new List<double>();
@@ -508,7 +508,7 @@ namespace GUI.View
                 int beamIndex = indices[i];
                 // Only a jump of more than 2 beam indices splits a run. One or two dropped beams,
                 // such as zero readings filtered out earlier, keep the run together.
-                if (previousIndex >= 0 && beamIndex - previousIndex > 2)
+                if (previousIndex >= 0 && beamIndex - previousIndex > AutoCalibrateMaxContinuousIndexGap)
                 {
                     SelectLongerAutoCalibrateRun(candidateRun, bestRun);
                     candidateRun.Clear();
@@ -532,7 +532,7 @@ namespace GUI.View
             // This is a trimmed spread from the 10% to the 90% order statistic, so a few stray
             // points inside the run do not dominate. For example, usedCount 21 gives lowerIndex
             // floor(20×0.10)=2 and upperIndex ceil(20×0.90)=18.
-            int lowerIndex = Math.Max(0, (int)Math.Floor((usedCount - 1) * AutoZoneEmptyRectMeanLimitTrimLowQuantile));
+            int lowerIndex = Math.Max(0, (int)Math.Floor((usedCount - 1) * 0.10));
             int upperIndex = Math.Min(usedCount - 1, (int)Math.Ceiling((usedCount - 1) * 0.90));
             spread = bestRun[upperIndex] - bestRun[lowerIndex];
             return true;
@@ -570,7 +570,7 @@ namespace GUI.View
             int coreHalf = ClampInt((int)Math.Round(beamCount * AutoCalibrateFlatWindowRatio), AutoCalibrateFlatMinHalfWindow, AutoCalibrateFlatMaxHalfWindow);
             // Math.Min keeps a short scan from producing a window wider than the scan itself.
             int windowSize = Math.Min(beamCount, coreHalf * 2 + 1);
-            int scanStep = ClampInt(windowSize / 4, 8, AutoCalibrateScanMaxStep);
+            int scanStep = ClampInt(windowSize / 4, AutoCalibrateScanMinStep, AutoCalibrateScanMaxStep);
             HashSet<string> addedRanges = new HashSet<string>();
 
             // 시작 구간 + 중앙 coreHalf + 전체 스캔으로 기준면의 위치를 폭넓게 찾는다.
@@ -710,7 +710,7 @@ namespace GUI.View
 
             // The run must hold at least 18 points and at least a quarter of the window's points.
             // For example, an 80-point window needs 20.
-            if (usedCount < Math.Max(AutoCalibrateMinPoints, (int)Math.Ceiling(window.Count * 0.25)))
+            if (usedCount < Math.Max(AutoCalibrateMinPoints, (int)Math.Ceiling(window.Count * AutoCalibrateMinWindowInlierRatio)))
             {
                 return;
             }
@@ -742,9 +742,9 @@ namespace GUI.View
                 return true;
             }
 
-            const double equalSpreadDegreeTieTolerance = AutoZoneFrontHalfAngleDegree;
+            const double equalSpreadDegreeTieTolerance = 10.0;
             const double spreadMeterTieTolerance = 0.001;
-            const double candidateOverlapRatio = AutoZoneCenterFillMaxOverlapRatio;
+            const double candidateOverlapRatio = 0.20;
 
             // 사용 포인트가 충분히 더 많은 후보를 편차보다 먼저 선택한다.
             int minUsedCount = Math.Min(candidate.UsedCount, bestCandidate.UsedCount);
@@ -767,8 +767,7 @@ namespace GUI.View
                 return true;
             }
 
-            // Here spreads within 10 (the AutoZoneFrontHalfAngleDegree value) count as equal, and
-            // the candidate with more points wins.
+            // Here spreads within 10 count as equal, and the candidate with more points wins.
             if (Math.Abs(candidate.Spread - bestCandidate.Spread) <= equalSpreadDegreeTieTolerance
                 && candidate.UsedCount > bestCandidate.UsedCount)
             {
@@ -846,7 +845,7 @@ namespace GUI.View
 
             // The threshold is 4% of the median point range, held to 120..450. For example, a
             // median of 5000 gives 200, and a median of 2000 gives 120.
-            return Clamp(GetMedian(distances) * AutoCalibrateResidualDistanceRatio, 120, 450);
+            return Clamp(GetMedian(distances) * AutoCalibrateResidualDistanceRatio, AutoCalibrateMinResidualThreshold, AutoCalibrateMaxResidualThreshold);
         }
 
         private static List<CalibrationPoint> GetAnchorPoints(List<CalibrationPoint> points, int centerIndex)
@@ -906,7 +905,7 @@ namespace GUI.View
                 double residualMad = GetMedianAbsoluteDeviation(residuals, residualMedian);
                 // The refit threshold is median plus about 3σ (MAD), never below 120 and never
                 // looser than the starting threshold.
-                double refinedThreshold = Math.Max(120, residualMedian + 4.4478 * residualMad);
+                double refinedThreshold = Math.Max(AutoCalibrateMinResidualThreshold, residualMedian + 4.4478 * residualMad);
                 refinedThreshold = Math.Min(residualThreshold, refinedThreshold);
 
                 List<CalibrationPoint> refined = FilterByResidual(points, fitted, refinedThreshold);
@@ -1001,7 +1000,7 @@ namespace GUI.View
             }
 
             // A line is accepted only if at least 5 inliers lie within the anchor window.
-            return bestInlierCount > 0 && bestAnchorCount >= 5;
+            return bestInlierCount > 0 && bestAnchorCount >= AutoCalibrateMinAnchorPoints;
         }
 
         private static bool TryCreateLine(CalibrationPoint first, CalibrationPoint second, out CalibrationLine line)

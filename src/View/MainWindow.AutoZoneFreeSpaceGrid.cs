@@ -295,11 +295,11 @@ namespace GUI.View
             // caps each axis at roughly 400 cells. For example, a depth of 6000 mm and a lateral
             // extent of 9000 mm give 9000/400 = 22.5 mm before the rounding below.
             double cellSize = Math.Max(
-                20.0,
-                Math.Max(depthRange, lateralRange) / 400.0);
-            // Rounds the cell size up to a whole multiple of AutoZoneFrontHalfAngleDegree, so the
-            // size can only grow.
-            cellSize = Math.Ceiling(cellSize / AutoZoneFrontHalfAngleDegree) * AutoZoneFrontHalfAngleDegree;
+                AutoZoneFreeSpaceMinimumCellSize,
+                Math.Max(depthRange, lateralRange) / AutoZoneFreeSpaceMaximumAxisCells);
+            // Rounds the cell size up to a whole multiple of AutoZoneRoundUnit, so the size can
+            // only grow.
+            cellSize = Math.Ceiling(cellSize / AutoZoneRoundUnit) * AutoZoneRoundUnit;
 
             double depthGridMin = Math.Floor(0 / cellSize) * cellSize;
             double depthGridMax = Math.Ceiling(depthExtent / cellSize) * cellSize;

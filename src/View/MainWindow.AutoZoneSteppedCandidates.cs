@@ -134,14 +134,14 @@ namespace GUI.View
             // 배경 프레임의 연속 각도대로 한 번만 펼친 뒤 인덱스를 계산한다.
             while (requestedScreenDegree - frameCenterDegree > 180.0)
             {
-                // InstallDegreeMax is used here as one full turn. The angle is unwrapped to within
-                // 180 of the frame centre, so a frame that crosses ±180 still indexes correctly.
-                requestedScreenDegree -= InstallDegreeMax;
+                // The angle is unwrapped to within 180 of the frame centre, so a frame that
+                // crosses ±180 still indexes correctly.
+                requestedScreenDegree -= 360.0;
             }
 
             while (requestedScreenDegree - frameCenterDegree < -180.0)
             {
-                requestedScreenDegree += InstallDegreeMax;
+                requestedScreenDegree += 360.0;
             }
 
             double rawIndex = (frame.BeamStartDegree - requestedScreenDegree)
@@ -1140,7 +1140,7 @@ namespace GUI.View
 
         /// <summary>
         /// Rejects candidates that touch any blocked cell, then rounds the edges inward to
-        /// multiples of AutoZoneFrontHalfAngleDegree, so the rectangle only shrinks. It fails if
+        /// multiples of AutoZoneRoundUnit, so the rectangle only shrinks. It fails if
         /// rounding leaves no width or depth.
         /// </summary>
         private bool TryCreateAutoZoneSafeRect(
@@ -1192,13 +1192,13 @@ namespace GUI.View
             // step because of floating error. For example, with a step of 50, 100.00005 rounds to
             // 100, not 150.
             return Math.Ceiling((value - 0.0001)
-                / AutoZoneFrontHalfAngleDegree) * AutoZoneFrontHalfAngleDegree;
+                / AutoZoneRoundUnit) * AutoZoneRoundUnit;
         }
 
         private static double RoundAutoZoneInwardMax(double value)
         {
             return Math.Floor((value + 0.0001)
-                / AutoZoneFrontHalfAngleDegree) * AutoZoneFrontHalfAngleDegree;
+                / AutoZoneRoundUnit) * AutoZoneRoundUnit;
         }
 
         private static string CreateAutoZoneVisibilityNoCandidateMessage(

@@ -917,11 +917,11 @@ namespace GUI.View
             double depthRange = searchDepthMax - minimumDepth;
             double lateralRange = searchLateralMax - searchLateralMin;
             // Cell size is at least 100 mm and grows so the larger of the depth and lateral spans
-            // fits in about AutoZoneFarBandWidth cells.
-            double cellSize = Math.Max(100.0, Math.Max(depthRange, lateralRange) / AutoZoneFarBandWidth);
-            // Rounds the cell size up to a multiple of AutoZoneFrontHalfAngleDegree; for example
-            // 137 with a multiple of 10 becomes 140.
-            cellSize = Math.Ceiling(cellSize / AutoZoneFrontHalfAngleDegree) * AutoZoneFrontHalfAngleDegree;
+            // fits in about AutoZoneVisibilityGridMaxAxisCells cells.
+            double cellSize = Math.Max(AutoZoneVisibilityGridMinCellSize, Math.Max(depthRange, lateralRange) / AutoZoneVisibilityGridMaxAxisCells);
+            // Rounds the cell size up to a multiple of AutoZoneRoundUnit; for example 137 with a
+            // multiple of 10 becomes 140.
+            cellSize = Math.Ceiling(cellSize / AutoZoneRoundUnit) * AutoZoneRoundUnit;
             // Always evaluates to 0, so the depth axis starts at the sensor and Floor leaves it at
             // 0.
             double depthMin = Math.Max(0.0, -200.0);

@@ -255,10 +255,9 @@ namespace GUI.View {
             double markerTop = centerY - markerHeight / 2.0;
             double overlayWidth = Live_Frame_Sensor_Layer.ActualWidth > 0 ? Live_Frame_Sensor_Layer.ActualWidth : width + Live_Data_Frame.Margin.Left + Live_Data_Frame.Margin.Right;
             double overlayHeight = Live_Frame_Sensor_Layer.ActualHeight > 0 ? Live_Frame_Sensor_Layer.ActualHeight : height + Live_Data_Frame.Margin.Top + Live_Data_Frame.Margin.Bottom;
-            double markerInset = 7.0;
 
-            markerLeft = Clamp(markerLeft, markerInset, Math.Max(markerInset, overlayWidth - markerWidth - markerInset));
-            markerTop = Clamp(markerTop, markerInset, Math.Max(markerInset, overlayHeight - markerHeight - markerInset));
+            markerLeft = Clamp(markerLeft, LiveSensorMarkerViewportPadding, Math.Max(LiveSensorMarkerViewportPadding, overlayWidth - markerWidth - LiveSensorMarkerViewportPadding));
+            markerTop = Clamp(markerTop, LiveSensorMarkerViewportPadding, Math.Max(LiveSensorMarkerViewportPadding, overlayHeight - markerHeight - LiveSensorMarkerViewportPadding));
 
             // Left/Top alignment is required because the position is expressed entirely through
             // the margin.
@@ -436,7 +435,7 @@ namespace GUI.View {
         /// </summary>
         private void ShowOnboardingIfNeeded() {
             try {
-                if (Properties.Settings.Default.OnboardingGuideVersion >= 1) {
+                if (Properties.Settings.Default.OnboardingGuideVersion >= CurrentOnboardingGuideVersion) {
                     return;
                 }
             }
@@ -592,7 +591,7 @@ namespace GUI.View {
             // Marks the guide as seen. A failed save is ignored, so the guide may appear again on
             // the next start.
             try {
-                Properties.Settings.Default.OnboardingGuideVersion = 1;
+                Properties.Settings.Default.OnboardingGuideVersion = CurrentOnboardingGuideVersion;
                 Properties.Settings.Default.Save();
             }
             catch {
@@ -699,19 +698,19 @@ namespace GUI.View {
                 Point topLeft = target.TransformToAncestor(Main_WIndow)
                     .Transform(new Point(0, 0));
                 double left = Clamp(
-                    topLeft.X - 7,
+                    topLeft.X - OnboardingTargetPadding,
                     0,
                     overlayWidth);
                 double top = Clamp(
-                    topLeft.Y - 7,
+                    topLeft.Y - OnboardingTargetPadding,
                     0,
                     overlayHeight);
                 double right = Clamp(
-                    topLeft.X + target.ActualWidth + 7,
+                    topLeft.X + target.ActualWidth + OnboardingTargetPadding,
                     0,
                     overlayWidth);
                 double bottom = Clamp(
-                    topLeft.Y + target.ActualHeight + 7,
+                    topLeft.Y + target.ActualHeight + OnboardingTargetPadding,
                     0,
                     overlayHeight);
 

@@ -644,7 +644,7 @@ namespace GUI.View
             Live_View.Children.Clear();
             double stepMeters = 100 * Mymodel.ScaleFactor;
 
-            if (stepMeters <= AutoZoneFrontHalfAngleDegree)
+            if (stepMeters <= 10)
             {
                 stepMeters = 1000 * Mymodel.ScaleFactor;
             }

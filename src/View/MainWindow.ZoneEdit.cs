@@ -540,8 +540,8 @@ namespace GUI.View
                 double bottom = activeZoneScreenRect.Bottom;
                 // The 4-pixel margin keeps the resized rect at least 4 wide and high. Smaller
                 // rects would be dropped by ApplyActiveZoneScreenRect.
-                double left = Clamp(currentPosition.X, 0, right - 4);
-                double top = Clamp(currentPosition.Y, 0, bottom - 4);
+                double left = Clamp(currentPosition.X, 0, right - ZoneMinScreenSize);
+                double top = Clamp(currentPosition.Y, 0, bottom - ZoneMinScreenSize);
                 screenRect = new Rect(left, top, right - left, bottom - top);
             }
             else if (activeZoneDragMode == ZoneDragMode.ResizeBottomRight)
@@ -550,8 +550,8 @@ namespace GUI.View
                 double top = activeZoneScreenRect.Top;
                 // The bottom-right corner can go no further than the current view size and no
                 // closer than 4 pixels to the fixed top-left corner.
-                double right = Clamp(currentPosition.X, left + 4, previousWidth);
-                double bottom = Clamp(currentPosition.Y, top + 4, previousHeight);
+                double right = Clamp(currentPosition.X, left + ZoneMinScreenSize, previousWidth);
+                double bottom = Clamp(currentPosition.Y, top + ZoneMinScreenSize, previousHeight);
                 screenRect = new Rect(left, top, right - left, bottom - top);
             }
 
@@ -600,7 +600,7 @@ namespace GUI.View
         {
             // Rects under 4 pixels, including a click without movement, are ignored. The previous
             // zone values and drawing are left unchanged.
-            if (activeZoneCanvas == null || screenRect.Width < 4 || screenRect.Height < 4)
+            if (activeZoneCanvas == null || screenRect.Width < ZoneMinScreenSize || screenRect.Height < ZoneMinScreenSize)
             {
                 return;
             }
@@ -737,18 +737,18 @@ namespace GUI.View
         private void AddZoneResizeHandle(Canvas canvas, double centerX, double centerY, string tag, Cursor cursor, Brush color)
         {
             Ellipse handle = new Ellipse();
-            handle.Width = 12;
-            handle.Height = 12;
+            handle.Width = ZoneHandleSize;
+            handle.Height = ZoneHandleSize;
             handle.Fill = Brushes.White;
             handle.Stroke = color;
             handle.StrokeThickness = 2;
-            handle.Opacity = AutoZoneCenterLateralHighQuantile;
+            handle.Opacity = 0.95;
             handle.Tag = tag;
             handle.Cursor = cursor;
             // Subtracting 6, half of the 12-pixel size, centres the handle on the corner point.
             Canvas.SetLeft(handle, centerX - 6);
             Canvas.SetTop(handle, centerY - 6);
-            Panel.SetZIndex(handle, AutoZoneRoundUnit);
+            Panel.SetZIndex(handle, 10);
             canvas.Children.Add(handle);
         }
 

@@ -87,14 +87,14 @@ namespace GUI.View
 
             // Fewer than 4 usable points, or no finite positive candidate, leaves the fit pending.
             // A later frame can then retry instead of locking in a scale of 1.0.
-            if (pointCount < 4 || double.IsInfinity(fitScale) || double.IsNaN(fitScale) || fitScale <= 0.0)
+            if (pointCount < InitialAutoFitMinimumPointCount || double.IsInfinity(fitScale) || double.IsNaN(fitScale) || fitScale <= 0.0)
             {
                 return false;
             }
 
             // Same 0.025 to 1.0 range as manual zoom, so the slider can always show the fitted
             // value.
-            scale = Clamp(fitScale, 0.025, 1.0);
+            scale = Clamp(fitScale, ZoomMin, ZoomMax);
             return true;
         }
 
@@ -143,20 +143,20 @@ namespace GUI.View
                     // Each side keeps a 10% margin. Example: width 800, origin 400 and x = 2000
                     // give (400 * 0.9) / 2000 = 0.18, and the smallest candidate over all points
                     // and sides wins.
-                    AddInitialAutoFitCandidate((width - originX) * 0.9, x, ref fitScale);
+                    AddInitialAutoFitCandidate((width - originX) * InitialAutoFitViewportFillRatio, x, ref fitScale);
                 }
                 else if (x < 0.0)
                 {
-                    AddInitialAutoFitCandidate(originX * 0.9, -x, ref fitScale);
+                    AddInitialAutoFitCandidate(originX * InitialAutoFitViewportFillRatio, -x, ref fitScale);
                 }
 
                 if (y > 0.0)
                 {
-                    AddInitialAutoFitCandidate((height - originY) * 0.9, y, ref fitScale);
+                    AddInitialAutoFitCandidate((height - originY) * InitialAutoFitViewportFillRatio, y, ref fitScale);
                 }
                 else if (y < 0.0)
                 {
-                    AddInitialAutoFitCandidate(originY * 0.9, -y, ref fitScale);
+                    AddInitialAutoFitCandidate(originY * InitialAutoFitViewportFillRatio, -y, ref fitScale);
                 }
             }
         }
@@ -195,7 +195,7 @@ namespace GUI.View
             // Only the sign of Delta is used. One notch is always a fixed 0.025 step, whatever the
             // wheel's resolution.
             double zoomSign = e.Delta > 0 ? 1.0 : -1.0;
-            ApplyZoomScale(Mymodel.ScaleFactor + (0.025 * zoomSign), syncSlider: true);
+            ApplyZoomScale(Mymodel.ScaleFactor + (ZoomStep * zoomSign), syncSlider: true);
         }
 
         private void Zoom_Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
@@ -214,7 +214,7 @@ namespace GUI.View
             if (Mymodel == null)
                 return;
 
-            double clampedScale = Clamp(scale, 0.025, 1.0);
+            double clampedScale = Clamp(scale, ZoomMin, ZoomMax);
             Mymodel.ScaleFactor = clampedScale;
 
             // The 0.0001 tolerance avoids rewriting the slider for float noise. The flag stops
@@ -249,7 +249,7 @@ namespace GUI.View
                 return;
 
             isSyncingZoomSlider = true;
-            Zoom_Slider.Value = Clamp(Mymodel.ScaleFactor, 0.025, 1.0);
+            Zoom_Slider.Value = Clamp(Mymodel.ScaleFactor, ZoomMin, ZoomMax);
             isSyncingZoomSlider = false;
         }
         #endregion
@@ -641,8 +641,8 @@ namespace GUI.View
 
         private static int ClampDetectObjValue(int value)
         {
-            if (value < 0)
-                return 0;
+            if (value < DetectObjectRangeMin)
+                return DetectObjectRangeMin;
 
             if (value > DetectObjectRangeMax)
                 return DetectObjectRangeMax;
