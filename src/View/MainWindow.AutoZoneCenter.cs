@@ -41,7 +41,7 @@ namespace GUI.View
                 // Points at depth 100 or less are dropped, and 100 is also depthMin. Points at or
                 // beyond the band maximum are dropped too, as are points at or beyond the lateral
                 // half-limit.
-                if (point.Depth <= 100.0 || point.Depth >= AutoZoneBandMaxDepth)
+                if (point.Depth <= AutoZoneMinDepth || point.Depth >= AutoZoneBandMaxDepth)
                 {
                     continue;
                 }
@@ -69,9 +69,9 @@ namespace GUI.View
                 return false;
             }
 
-            double clearance = 100.0;
+            double clearance = AutoZoneEmptyRectObstacleClearance;
             double observedMinLateral = GetQuantile(lateralValues, AutoZoneEmptyRectObservedLowQuantile);
-            double observedMaxLateral = GetQuantile(lateralValues, 0.98);
+            double observedMaxLateral = GetQuantile(lateralValues, AutoZoneEmptyRectObservedHighQuantile);
             double lateralMin = Math.Max(-AutoZoneMaxHalfY, observedMinLateral + clearance);
             double lateralMax = Math.Min(AutoZoneMaxHalfY, observedMaxLateral - clearance);
             // The search range must always include lateral 0. If the observed spread lies wholly
@@ -102,13 +102,13 @@ namespace GUI.View
                 out upperLateralMeanLimitCount);
             // The trimmed mean of points on the negative side only narrows the range. It is used
             // only while the remaining width stays above 450, the smallest band.
-            if (hasLateralMeanLimit && lateralMeanLimit > lateralMin && lateralMeanLimit < lateralMax - 450.0)
+            if (hasLateralMeanLimit && lateralMeanLimit > lateralMin && lateralMeanLimit < lateralMax - AutoZoneMinimumLateralSpan)
             {
                 lateralMin = lateralMeanLimit;
             }
             // Applied after the lower limit, so the 450 check here uses the already-raised
             // lateralMin.
-            if (hasUpperLateralMeanLimit && upperLateralMeanLimit < lateralMax && upperLateralMeanLimit > lateralMin + 450.0)
+            if (hasUpperLateralMeanLimit && upperLateralMeanLimit < lateralMax && upperLateralMeanLimit > lateralMin + AutoZoneMinimumLateralSpan)
             {
                 lateralMax = upperLateralMeanLimit;
             }
@@ -120,16 +120,16 @@ namespace GUI.View
                 upperLateralMeanLimit,
                 upperLateralMeanLimitCount);
 
-            double depthMin = 100.0;
+            double depthMin = AutoZoneMinDepth;
             double depthMeanLimit = GetTrimmedMean(
                 depthValues,
                 AutoZoneEmptyRectMeanLimitTrimLowQuantile,
-                0.90);
+                AutoZoneEmptyRectMeanLimitTrimHighQuantile);
             // Depth is capped three ways: the band maximum, the 98% quantile less one clearance,
             // and the trimmed mean of depths. The mean cap keeps zones in front of most of the
             // background.
-            double depthMax = Math.Min(Math.Min(AutoZoneBandMaxDepth, GetQuantile(depthValues, 0.98) - clearance), depthMeanLimit);
-            if (lateralMax - lateralMin < 450.0 || depthMax - depthMin < 350.0)
+            double depthMax = Math.Min(Math.Min(AutoZoneBandMaxDepth, GetQuantile(depthValues, AutoZoneEmptyRectObservedHighQuantile) - clearance), depthMeanLimit);
+            if (lateralMax - lateralMin < AutoZoneMinimumLateralSpan || depthMax - depthMin < AutoZoneMinimumDepthSpan)
             {
                 errorMessage =
                     string.Format(
@@ -181,7 +181,7 @@ namespace GUI.View
             // The first zone is the best rectangle under the width-first order. The list is then
             // re-sorted by area, and up to three more that do not overlap the chosen ones too much
             // fill the remaining slots.
-            List<AutoZoneFillCandidate> selectedCandidates = new List<AutoZoneFillCandidate>(4);
+            List<AutoZoneFillCandidate> selectedCandidates = new List<AutoZoneFillCandidate>(AutoZoneMaximumCount);
             selectedCandidates.Add(candidates[0]);
             candidates.Sort(delegate (AutoZoneFillCandidate first, AutoZoneFillCandidate second)
             {
@@ -192,7 +192,7 @@ namespace GUI.View
             // HasExcessiveAutoZoneOverlap.
             foreach (AutoZoneFillCandidate candidate in candidates)
             {
-                if (selectedCandidates.Count >= 4)
+                if (selectedCandidates.Count >= AutoZoneMaximumCount)
                 {
                     break;
                 }
@@ -272,11 +272,11 @@ namespace GUI.View
             {
                 // Only points at least 250 to one side of the centre line count, so points near
                 // the centre do not pull the side limit inward.
-                if (positiveSide && point.Lateral < 250.0)
+                if (positiveSide && point.Lateral < AutoZoneEmptyRectMeanLimitMinAbs)
                 {
                     continue;
                 }
-                if (!positiveSide && point.Lateral > -250.0)
+                if (!positiveSide && point.Lateral > -AutoZoneEmptyRectMeanLimitMinAbs)
                 {
                     continue;
                 }
@@ -295,7 +295,7 @@ namespace GUI.View
             meanLimit = GetTrimmedMean(
                 values,
                 AutoZoneEmptyRectMeanLimitTrimLowQuantile,
-                0.90);
+                AutoZoneEmptyRectMeanLimitTrimHighQuantile);
             return true;
         }
 
@@ -410,7 +410,7 @@ namespace GUI.View
             double domainWidth = lateralMax - lateralMin;
             // A domain narrower than the 450 minimum band width yields no bands, and so no
             // candidates.
-            if (domainWidth < 450.0)
+            if (domainWidth < AutoZoneMinimumLateralSpan)
             {
                 return bands;
             }
@@ -419,10 +419,10 @@ namespace GUI.View
             widthHints.Add(domainWidth);
             widthHints.Add(domainWidth * 0.85);
             widthHints.Add(domainWidth * 0.70);
-            widthHints.Add(domainWidth * AutoZoneNarrowHalfRatio);
-            widthHints.Add(AutoZoneCenterFillMaxBandWidth);
+            widthHints.Add(domainWidth * 0.55);
+            widthHints.Add(1500.0);
             widthHints.Add(1200.0);
-            widthHints.Add(AutoZoneMinWideHalfY);
+            widthHints.Add(900.0);
             widthHints.Add(650.0);
             widthHints.Add(450.0);
 
@@ -431,7 +431,7 @@ namespace GUI.View
                 // Hints wider than the domain collapse to the full domain width. The bands they
                 // would add are then dropped by the span key as duplicates.
                 double width = Math.Min(domainWidth, widthHint);
-                if (width < 450.0)
+                if (width < AutoZoneMinimumLateralSpan)
                 {
                     continue;
                 }
@@ -448,7 +448,7 @@ namespace GUI.View
                 // last exact step from being lost to floating-point drift. Example: a domain of
                 // -600..600 with width 650 gives starts -600, -500, ..., -100, and upperStart is
                 // -50.
-                for (double requestedStart = lateralMin; requestedStart <= upperStart + 0.001; requestedStart += 100.0)
+                for (double requestedStart = lateralMin; requestedStart <= upperStart + 0.001; requestedStart += AutoZoneEmptyRectLateralStep)
                 {
                     AddAutoZoneLateralBand(bands, keys, lateralMin, lateralMax, requestedStart, width);
                     lastRequestedStart = requestedStart;
@@ -473,7 +473,7 @@ namespace GUI.View
             double requestedStart,
             double width)
         {
-            if (bands == null || keys == null || width < 450.0 || domainMax <= domainMin)
+            if (bands == null || keys == null || width < AutoZoneMinimumLateralSpan || domainMax <= domainMin)
             {
                 return;
             }
@@ -494,7 +494,7 @@ namespace GUI.View
                 end = domainMax;
                 start = end - width;
             }
-            if (end - start < 450.0)
+            if (end - start < AutoZoneMinimumLateralSpan)
             {
                 return;
             }
@@ -525,7 +525,7 @@ namespace GUI.View
             {
                 return;
             }
-            if (band.Width < 450.0 || depthMax - depthMin < 350.0)
+            if (band.Width < AutoZoneMinimumLateralSpan || depthMax - depthMin < AutoZoneMinimumDepthSpan)
             {
                 return;
             }
@@ -599,11 +599,11 @@ namespace GUI.View
             double depthMax,
             double lateralMax)
         {
-            if (depthMax - depthMin < 350.0)
+            if (depthMax - depthMin < AutoZoneMinimumDepthSpan)
             {
                 return;
             }
-            if (lateralMax - lateralMin < 450.0)
+            if (lateralMax - lateralMin < AutoZoneMinimumLateralSpan)
             {
                 return;
             }
@@ -631,7 +631,7 @@ namespace GUI.View
             // with more area can still win. The result is that the first zone favours wide
             // rectangles across the centre line. This tolerance is not transitive, so the sort
             // order among near-equal widths depends on which pairs get compared.
-            if (Math.Abs(widthDifference) > 100.0)
+            if (Math.Abs(widthDifference) > AutoZoneEmptyRectPrimaryDepthTie)
             {
                 return widthDifference > 0.0 ? 1 : -1;
             }
@@ -774,13 +774,13 @@ namespace GUI.View
                 lateralValues.Add(point.Lateral);
             }
 
-            double observedMinLateral = GetQuantile(lateralValues, 0.05);
+            double observedMinLateral = GetQuantile(lateralValues, AutoZoneCenterLateralLowQuantile);
             double observedMaxLateral = GetQuantile(lateralValues, AutoZoneCenterLateralHighQuantile);
             double observedLateralWidth = observedMaxLateral - observedMinLateral;
             // The 5% quantile and the high quantile set the outer edges, so a few stray points on
             // either side do not narrow the zone. Less than the 450 minimum band width fails
             // early.
-            if (observedLateralWidth < 450.0)
+            if (observedLateralWidth < AutoZoneMinimumLateralSpan)
             {
                 errorMessage =
                     string.Format(
@@ -789,7 +789,7 @@ namespace GUI.View
                         observedMinLateral,
                         observedMaxLateral,
                         observedLateralWidth,
-                        450.0);
+                        AutoZoneMinimumLateralSpan);
                 return false;
             }
 
@@ -807,7 +807,7 @@ namespace GUI.View
                 zoneLateralMax = 0.0;
             }
 
-            if (zoneLateralMax - zoneLateralMin < 450.0)
+            if (zoneLateralMax - zoneLateralMin < AutoZoneMinimumLateralSpan)
             {
                 errorMessage =
                     string.Format(
@@ -833,7 +833,7 @@ namespace GUI.View
                         "중앙형 1번 영역의 앞쪽 X 빈칸을 찾지 못했습니다.\n영역 기준: 저장 배경\nLateral범위: {0:0.#}~{1:0.#}\n최소 X빈칸: {2:0.#}",
                         zoneLateralMin,
                         zoneLateralMax,
-                        Math.Max(350.0, centerGapInset * 3.0));
+                        Math.Max(AutoZoneMinDepthGap, centerGapInset * 3.0));
                 return false;
             }
 
@@ -869,7 +869,7 @@ namespace GUI.View
                 obstaclePoints,
                 zoneLateralMin,
                 zoneLateralMax,
-                zoneDepthMax + 7.0,
+                zoneDepthMax + AutoZoneBandGap,
                 centerGapInset,
                 out fillZones,
                 out fillSummary);
@@ -930,23 +930,22 @@ namespace GUI.View
             // minimum shrinks to the span. The width check below still requires at least 450.
             double minBandWidth = Math.Min(AutoZoneCenterFillMinBandWidth, availableLateralWidth);
             double maxBandWidth = Math.Min(AutoZoneCenterFillMaxBandWidth, availableLateralWidth);
-            if (maxBandWidth < 450.0)
+            if (maxBandWidth < AutoZoneMinimumLateralSpan)
             {
                 fillSummary = string.Format(
                     CultureInfo.InvariantCulture,
                     "2~4번: 보강 영역 lateral 폭이 부족합니다. 폭 {0:0.#}, 필요 {1:0.#}",
                     maxBandWidth,
-                    450.0);
+                    AutoZoneMinimumLateralSpan);
                 return false;
             }
 
             List<AutoZoneFillCandidate> candidates = new List<AutoZoneFillCandidate>();
-            const double bandStep = 200.0;
             double lastGeneratedBandWidth = double.NaN;
             // Band widths step by 200 from the minimum up to the maximum. If the last step falls
             // short of the maximum by more than 1, or the loop never ran, the maximum width is
             // tried on its own.
-            for (double bandWidth = minBandWidth; bandWidth <= maxBandWidth + 0.001; bandWidth += bandStep)
+            for (double bandWidth = minBandWidth; bandWidth <= maxBandWidth + 0.001; bandWidth += AutoZoneCenterFillBandWidthStep)
             {
                 AddAutoZoneCenterFillCandidatesForBandWidth(
                     candidates,
@@ -1063,10 +1062,10 @@ namespace GUI.View
                 return false;
             }
 
-            searchDepthMax = Math.Min(AutoZoneBandMaxDepth, GetQuantile(depthValues, 0.98));
+            searchDepthMax = Math.Min(AutoZoneBandMaxDepth, GetQuantile(depthValues, AutoZoneCenterFillDepthQuantile));
             // The 98% depth quantile behind depthStart bounds the search. Fill zones are only
             // built when at least 350 of depth, the minimum zone height, remains.
-            return searchDepthMax > depthStart + 350.0;
+            return searchDepthMax > depthStart + AutoZoneMinimumDepthSpan;
         }
 
         private static void AddAutoZoneCenterFillCandidatesForBandWidth(
@@ -1079,12 +1078,11 @@ namespace GUI.View
             double searchDepthMax,
             double inset)
         {
-            if (candidates == null || bandWidth < 450.0 || lateralMin >= lateralMax)
+            if (candidates == null || bandWidth < AutoZoneMinimumLateralSpan || lateralMin >= lateralMax)
             {
                 return;
             }
 
-            const double lateralStep = 100.0;
             double upperStart = lateralMax - bandWidth;
             if (upperStart < lateralMin)
             {
@@ -1092,7 +1090,7 @@ namespace GUI.View
             }
 
             double lastStart = double.NaN;
-            for (double bandLateralMin = lateralMin; bandLateralMin <= upperStart + 0.001; bandLateralMin += lateralStep)
+            for (double bandLateralMin = lateralMin; bandLateralMin <= upperStart + 0.001; bandLateralMin += AutoZoneCenterFillSearchStep)
             {
                 TryAddAutoZoneCenterFillCandidate(
                     candidates,
@@ -1149,11 +1147,11 @@ namespace GUI.View
                 : gap.StartDepth + inset;
             // The far end always stays one inset short of the obstacle that closes the gap.
             double depthMax = gap.EndDepth - inset;
-            if (depthMax - depthMin < 350.0)
+            if (depthMax - depthMin < AutoZoneMinimumDepthSpan)
             {
                 return;
             }
-            if (lateralMax - lateralMin < 450.0)
+            if (lateralMax - lateralMin < AutoZoneMinimumLateralSpan)
             {
                 return;
             }
