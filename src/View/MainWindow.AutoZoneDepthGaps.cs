@@ -60,11 +60,11 @@ namespace GUI.View
 
             // The same minimum-gap rule is used in GetAutoZoneDepthGaps and
             // AddAutoZoneDepthGapIfValid; keep all three in step.
-            double minGap = Math.Max(350, inset * 3);
+            double minGap = Math.Max(AutoZoneMinDepthGap, inset * 3);
             if (depthValues.Count == 0)
             {
                 if (searchDepthMax - depthStart >= minGap &&
-                    searchDepthMax - depthStart > inset * 2 + AutoZoneFrontHalfAngleDegree)
+                    searchDepthMax - depthStart > inset * 2 + 10)
                 {
                     gap = new AutoZoneDepthGap(depthStart, searchDepthMax);
                     return true;
@@ -78,7 +78,7 @@ namespace GUI.View
             foreach (double depth in depthValues)
             {
                 if (depth - previous >= minGap &&
-                    depth - previous > inset * 2 + AutoZoneFrontHalfAngleDegree)
+                    depth - previous > inset * 2 + 10)
                 {
                     gap = new AutoZoneDepthGap(previous, depth);
                     return true;
@@ -94,7 +94,7 @@ namespace GUI.View
 
             // Open space between the last obstacle and the search limit also counts as a gap.
             if (searchDepthMax - previous >= minGap &&
-                searchDepthMax - previous > inset * 2 + AutoZoneFrontHalfAngleDegree)
+                searchDepthMax - previous > inset * 2 + 10)
             {
                 gap = new AutoZoneDepthGap(previous, searchDepthMax);
                 return true;
@@ -243,7 +243,7 @@ namespace GUI.View
                 double low = sortedY[i - 1];
                 double high = sortedY[i];
                 double size = high - low;
-                if (size < 450 || high < AutoZoneMinWideHalfY)
+                if (size < AutoZoneMinVerticalGap || high < AutoZoneMinWideHalfY)
                 {
                     continue;
                 }
@@ -256,7 +256,7 @@ namespace GUI.View
                 }
             }
 
-            return gapSize >= 450;
+            return gapSize >= AutoZoneMinVerticalGap;
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace GUI.View
                 double low = sortedY[i - 1];
                 double high = sortedY[i];
                 double size = high - low;
-                if (size < 450)
+                if (size < AutoZoneMinVerticalGap)
                 {
                     continue;
                 }
@@ -334,7 +334,7 @@ namespace GUI.View
                 bestCenteredDistance = distanceToCenter;
             }
 
-            return gapSize >= 450;
+            return gapSize >= AutoZoneMinVerticalGap;
         }
 
         /// <summary>
@@ -404,7 +404,7 @@ namespace GUI.View
             {
                 if (point.Lateral < minY ||
                     point.Lateral > maxY ||
-                    point.Depth <= 100 ||
+                    point.Depth <= AutoZoneMinDepth ||
                     point.Depth > maxDepth)
                 {
                     continue;
@@ -447,7 +447,7 @@ namespace GUI.View
             {
                 if (point.Lateral < minY ||
                     point.Lateral > maxY ||
-                    point.Depth <= 100 ||
+                    point.Depth <= AutoZoneMinDepth ||
                     point.Depth >= AutoZoneBandMaxDepth)
                 {
                     continue;
@@ -464,8 +464,8 @@ namespace GUI.View
                 return AutoZoneBandMaxDepth;
             }
 
-            double end = firstObstacleDepth - Math.Max(7, inset);
-            return Clamp(end, 100, AutoZoneBandMaxDepth);
+            double end = firstObstacleDepth - Math.Max(AutoZoneBandGap, inset);
+            return Clamp(end, AutoZoneMinDepth, AutoZoneBandMaxDepth);
         }
 
         /// <summary>
@@ -499,7 +499,7 @@ namespace GUI.View
                 depthValues.Add(point.Depth);
             }
 
-            double minGap = Math.Max(350, inset * 3);
+            double minGap = Math.Max(AutoZoneMinDepthGap, inset * 3);
             if (depthValues.Count == 0)
             {
                 // An empty band yields one gap covering the full depth; this list is returned
@@ -540,7 +540,7 @@ namespace GUI.View
                 return;
             }
 
-            if (endDepth - startDepth <= inset * 2 + AutoZoneFrontHalfAngleDegree)
+            if (endDepth - startDepth <= inset * 2 + 10)
             {
                 return;
             }
@@ -619,7 +619,7 @@ namespace GUI.View
 
             // The 0.001 tolerance lets the last step land exactly on maxY - 260 despite
             // floating-point accumulation.
-            for (double lowerTop = minY; lowerTop <= Math.Max(minY, maxY - AutoZoneLowerInnerMinHeight) + 0.001; lowerTop += 80)
+            for (double lowerTop = minY; lowerTop <= Math.Max(minY, maxY - AutoZoneLowerInnerMinHeight) + 0.001; lowerTop += AutoZoneLowerFillSearchStep)
             {
                 double lowerBottom = Math.Min(maxY, lowerTop + innerHeight);
                 if (lowerBottom - lowerTop < AutoZoneLowerInnerMinHeight)
@@ -939,7 +939,7 @@ namespace GUI.View
 
                 // Points within 100 of the sensor after projection are discarded, the same cutoff
                 // used for obstacle points.
-                if (xValue <= 100)
+                if (xValue <= AutoZoneMinDepth)
                 {
                     continue;
                 }
@@ -966,18 +966,18 @@ namespace GUI.View
             string baseCriterion = "정면각 ±" + AutoZoneFrontHalfAngleDegree.ToString("0.#", CultureInfo.InvariantCulture) + "도";
             // Fewer than 8 front points switches to the central beam window. Both sources need at
             // least 8 points before a median is trusted.
-            if (frontDepths.Count < 8)
+            if (frontDepths.Count < AutoZoneMinFrontPoints)
             {
                 baseDepths = centerDepths;
                 baseLaterals = centerLaterals;
                 baseCriterion = "중앙 fallback";
             }
 
-            if (baseDepths.Count < 8)
+            if (baseDepths.Count < AutoZoneMinFrontPoints)
             {
                 errorMessage = string.Format(CultureInfo.InvariantCulture,
                     "자동 영역 기준 포인트가 부족합니다.\n영역 기준: 저장 배경\n각도: {0:0.###}도\n전체빔: {1}개\n유효거리(0<거리<{2:0}): {3}개\nX>{4:0} 통과: {5}개\n정면각 ±{6:0.#}도 포인트: {7}개\n중앙 fallback 포인트: {8}개\n선택 기준: {9}\n필요 포인트: {10}개",
-                    degree, beamCount, AutoZoneInvalidDistance, validBackgroundCount, 100, xOver100Count, AutoZoneFrontHalfAngleDegree, frontDepths.Count, centerDepths.Count, baseCriterion, 8);
+                    degree, beamCount, AutoZoneInvalidDistance, validBackgroundCount, AutoZoneMinDepth, xOver100Count, AutoZoneFrontHalfAngleDegree, frontDepths.Count, centerDepths.Count, baseCriterion, AutoZoneMinFrontPoints);
                 return false;
             }
 
@@ -989,7 +989,7 @@ namespace GUI.View
             {
                 errorMessage = string.Format(CultureInfo.InvariantCulture,
                     "정면 기준면 거리가 너무 짧습니다.\n영역 기준: 저장 배경\n각도: {0:0.###}도\n선택 기준: {1}\n선택 포인트: {2}개\n정면각 포인트: {3}개\n중앙 fallback 포인트: {4}개\n기준거리 median X: {5:0.#}\n최소 기준거리: {6:0.#}\ncenterY median: {7:0.#}\n유효거리: {8}/{9}개\nX>{10:0} 통과: {11}개",
-                    degree, baseCriterion, baseDepths.Count, frontDepths.Count, centerDepths.Count, centerDepth, AutoZoneMinFrontDepth, lateralMedian, validBackgroundCount, beamCount, 100, xOver100Count);
+                    degree, baseCriterion, baseDepths.Count, frontDepths.Count, centerDepths.Count, centerDepth, AutoZoneMinFrontDepth, lateralMedian, validBackgroundCount, beamCount, AutoZoneMinDepth, xOver100Count);
                 return false;
             }
 
@@ -997,13 +997,13 @@ namespace GUI.View
             // 2050..2550 (a 450 margin from the surface, 500 wide), a 7 gap, then near band
             // 1493..2043 (550 wide). nearMin is floored at 100 so a short reference cannot push
             // the near band to or behind the sensor.
-            double farMax = centerDepth - 450;
+            double farMax = centerDepth - AutoZoneFrontMargin;
             double farMin = farMax - AutoZoneFarBandWidth;
-            double nearMax = farMin - 7;
+            double nearMax = farMin - AutoZoneBandGap;
             double nearMin = nearMax - AutoZoneNearBandWidth;
-            if (nearMin < 100)
+            if (nearMin < AutoZoneMinDepth)
             {
-                nearMin = 100;
+                nearMin = AutoZoneMinDepth;
             }
 
             if (nearMax <= nearMin || farMax <= farMin)
@@ -1019,8 +1019,8 @@ namespace GUI.View
             // 900. narrowHalfY is 55% of it, kept between 450 and systemMaxHalfY - 100, though
             // never below 450.
             double systemMaxHalfY = Clamp(Math.Tan(GUI.Model.MainModel.Total_Angle * 0.5 * Math.PI / 180.0) * nearMax, AutoZoneMinWideHalfY, AutoZoneMaxHalfY);
-            double narrowMaxHalfY = Math.Max(450, systemMaxHalfY - 100);
-            double narrowHalfY = Clamp(systemMaxHalfY * AutoZoneNarrowHalfRatio, 450, narrowMaxHalfY);
+            double narrowMaxHalfY = Math.Max(AutoZoneMinNarrowHalfY, systemMaxHalfY - 100);
+            double narrowHalfY = Clamp(systemMaxHalfY * AutoZoneNarrowHalfRatio, AutoZoneMinNarrowHalfY, narrowMaxHalfY);
             AutoZoneRect firstZone = CreateAutoZoneRect(farMin, lateralMedian - narrowHalfY, farMax, lateralMedian + narrowHalfY);
             AutoZoneRect secondZone = CreateAutoZoneRect(nearMin, lateralMedian - systemMaxHalfY, nearMax, lateralMedian + systemMaxHalfY);
 
@@ -1040,7 +1040,7 @@ namespace GUI.View
             zones.Add(new AutoZoneRect(0, 0, 0, 0));
             summary = string.Format(CultureInfo.InvariantCulture,
                 "영역 기준: 저장 배경\n데이터 기준: {0}\n선택 포인트: {1}개 (정면각 {2}개 / 중앙 {3}개)\n유효거리: {4}/{5}개\nX>{6:0} 통과: {7}개\n기준거리 median X: {8:0.#}\ncenterY median: {9:0.#}\n1번: X1={10}, Y1={11}, X2={12}, Y2={13}\n2번: X1={14}, Y1={15}, X2={16}, Y2={17}",
-                baseCriterion, baseDepths.Count, frontDepths.Count, centerDepths.Count, validBackgroundCount, beamCount, 100, xOver100Count, centerDepth, lateralMedian, firstZone.Left, firstZone.Top, firstZone.Right, firstZone.Bottom, secondZone.Left, secondZone.Top, secondZone.Right, secondZone.Bottom);
+                baseCriterion, baseDepths.Count, frontDepths.Count, centerDepths.Count, validBackgroundCount, beamCount, AutoZoneMinDepth, xOver100Count, centerDepth, lateralMedian, firstZone.Left, firstZone.Top, firstZone.Right, firstZone.Bottom, secondZone.Left, secondZone.Top, secondZone.Right, secondZone.Bottom);
             return true;
         }
 
@@ -1121,7 +1121,7 @@ namespace GUI.View
                 return false;
             }
 
-            if (xValue <= 100 || xValue > AutoZoneBandMaxDepth)
+            if (xValue <= AutoZoneMinDepth || xValue > AutoZoneBandMaxDepth)
             {
                 return false;
             }
