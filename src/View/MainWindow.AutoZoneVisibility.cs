@@ -358,13 +358,13 @@ namespace GUI.View
                     degree,
                     usesSignedLateralGap ? AutoZoneBandMaxDepth : AutoZonePrimaryGapSearchDepth,
                     primaryGapLateralPool.Count,
-                    450.0);
+                    AutoZoneMinVerticalGap);
                 return false;
             }
 
             // The inset margin scales with the primary gap width and is clamped to
             // [AutoZoneMinGapInset, AutoZoneMaxGapInset].
-            double inset = Clamp(gapWidth * AutoZoneEmptyRectMeanLimitTrimLowQuantile, AutoZoneMinGapInset, AutoZoneMaxGapInset);
+            double inset = Clamp(gapWidth * 0.10, AutoZoneMinGapInset, AutoZoneMaxGapInset);
             double secondaryGapMin;
             double secondaryGapMax;
             double secondaryGapWidth;
@@ -375,7 +375,7 @@ namespace GUI.View
                 out secondaryGapMax,
                 out secondaryGapWidth);
             double secondaryInset = secondaryGapFound
-                ? Clamp(secondaryGapWidth * AutoZoneCenterFillMaxOverlapRatio, 20.0, AutoZoneSecondaryMaxGapInset)
+                ? Clamp(secondaryGapWidth * 0.20, AutoZoneSecondaryMinGapInset, AutoZoneSecondaryMaxGapInset)
                 : inset;
             double primaryMin = gapMin + inset;
             double primaryMax = gapMax - inset;
@@ -397,12 +397,12 @@ namespace GUI.View
                 && adaptiveLowerMin > lowerMin)
             {
                 lowerMin = adaptiveLowerMin;
-                middleMax = Math.Max(middleMax, lowerMin - 7.0);
+                middleMax = Math.Max(middleMax, lowerMin - AutoZoneBandGap);
             }
 
             // The middle band always ends at least 7 mm before the lower band starts, so the two
             // bands do not overlap.
-            middleMax = Math.Min(middleMax, lowerMin - 7.0);
+            middleMax = Math.Min(middleMax, lowerMin - AutoZoneBandGap);
 
             List<double> lowerInnerLateralValues = new List<double>();
             foreach (AutoZonePoint point in candidatePoints)
@@ -416,7 +416,7 @@ namespace GUI.View
             // Uses the 98th percentile rather than the maximum, so a few outlying points do not
             // stretch the lower band.
             double lowerMax = lowerInnerLateralValues.Count > 0
-                ? GetQuantile(lowerInnerLateralValues, 0.98) + inset * AutoZoneCenterFillMaxOverlapRatio
+                ? GetQuantile(lowerInnerLateralValues, 0.98) + inset * 0.20
                 : lowerMin + Math.Max(inset * 3.0, AutoZoneMinSecondaryVerticalGap);
             lowerMax = Math.Min(AutoZoneMaxHalfY, lowerMax);
             // The lower band is kept at least AutoZoneLowerInnerMinHeight tall, but never beyond
@@ -812,7 +812,7 @@ namespace GUI.View
 
                 // Points within 100 mm of depth are kept as valid distances but are not projected,
                 // matching the 100 mm near limit of the grid.
-                if (depth <= 100.0)
+                if (depth <= AutoZoneMinDepth)
                 {
                     continue;
                 }
@@ -855,13 +855,13 @@ namespace GUI.View
                 return false;
             }
 
-            double minimumDepth = 100.0;
+            double minimumDepth = AutoZoneMinDepth;
             double searchDepthMax = 0.0;
             double searchLateralMin = double.MaxValue;
             double searchLateralMax = double.MinValue;
             foreach (AutoZonePoint point in backgroundPoints)
             {
-                if (point.Depth <= 100.0)
+                if (point.Depth <= AutoZoneMinDepth)
                 {
                     continue;
                 }
@@ -882,11 +882,11 @@ namespace GUI.View
 
             // Pulls the far search limit 100 mm in front of the farthest background point; with a
             // farthest point at 2000 mm the search ends at 1900 mm.
-            searchDepthMax = searchDepthMax - 100.0;
+            searchDepthMax = searchDepthMax - AutoZoneBackgroundClearance;
             // Needs a real lateral spread and at least 350 mm of depth between 100 mm and the
             // reduced far limit, otherwise no grid is built.
             if (searchLateralMin == double.MaxValue || searchLateralMax <= searchLateralMin
-                || searchDepthMax - minimumDepth < 350.0)
+                || searchDepthMax - minimumDepth < AutoZoneMinimumDepthSpan)
             {
                 errorMessage = string.Format(
                     CultureInfo.InvariantCulture,
@@ -895,7 +895,7 @@ namespace GUI.View
                     searchDepthMax,
                     searchLateralMin == double.MaxValue ? 0.0 : searchLateralMin,
                     searchLateralMax == double.MinValue ? 0.0 : searchLateralMax,
-                    350.0);
+                    AutoZoneMinimumDepthSpan);
                 return false;
             }
 
@@ -997,7 +997,7 @@ namespace GUI.View
                     double depth = depthMin + (depthMax - depthMin) * depthStep / 2.0;
                     // Samples closer than 100 mm in depth count as failures, which rules out cells
                     // reaching into the near band.
-                    if (depth < 100.0)
+                    if (depth < AutoZoneMinDepth)
                     {
                         allSamplesAreBeforeBackground = false;
                         continue;
@@ -1031,7 +1031,7 @@ namespace GUI.View
                     // A sample must lie at least 100 mm short of the stored background distance on
                     // its beam, so a cell touching or just in front of the background is treated
                     // as not visible.
-                    if (pointDistance + 100.0 > frame.Distances[beamIndex])
+                    if (pointDistance + AutoZoneBackgroundClearance > frame.Distances[beamIndex])
                     {
                         allSamplesAreBeforeBackground = false;
                     }
