@@ -22,16 +22,16 @@ namespace GUI.View
                 return;
             }
 
-            double blockedRadiusSquared = 10000.0;
+            double blockedRadiusSquared = AutoZoneBackgroundClearance * AutoZoneBackgroundClearance;
             for (int i = 0; i < backgroundPoints.Count; i++)
             {
                 AutoZonePoint point = backgroundPoints[i];
                 // Index window of cells that can touch the 100 radius. The max bound is exclusive,
                 // so Ceiling keeps the cell that holds point+100.
-                int minDepthIndex = Math.Max(0, (int)Math.Floor((point.Depth - 100.0 - grid.DepthOrigin) / grid.CellSize));
-                int maxDepthIndex = Math.Min(grid.DepthCount, (int)Math.Ceiling((point.Depth + 100.0 - grid.DepthOrigin) / grid.CellSize));
-                int minLateralIndex = Math.Max(0, (int)Math.Floor((point.Lateral - 100.0 - grid.LateralOrigin) / grid.CellSize));
-                int maxLateralIndex = Math.Min(grid.LateralCount, (int)Math.Ceiling((point.Lateral + 100.0 - grid.LateralOrigin) / grid.CellSize));
+                int minDepthIndex = Math.Max(0, (int)Math.Floor((point.Depth - AutoZoneBackgroundClearance - grid.DepthOrigin) / grid.CellSize));
+                int maxDepthIndex = Math.Min(grid.DepthCount, (int)Math.Ceiling((point.Depth + AutoZoneBackgroundClearance - grid.DepthOrigin) / grid.CellSize));
+                int minLateralIndex = Math.Max(0, (int)Math.Floor((point.Lateral - AutoZoneBackgroundClearance - grid.LateralOrigin) / grid.CellSize));
+                int maxLateralIndex = Math.Min(grid.LateralCount, (int)Math.Ceiling((point.Lateral + AutoZoneBackgroundClearance - grid.LateralOrigin) / grid.CellSize));
 
                 for (int lateralIndex = minLateralIndex; lateralIndex < maxLateralIndex; lateralIndex++)
                 {
@@ -179,7 +179,7 @@ namespace GUI.View
             // 각 세로줄마다 확실히 보이는 칸을 고른 뒤, 배경 O가 남는 연속
             // 범위로 줄인다. 그 다음 세로줄 범위마다 "범위 높이 x 범위 길이"의
             // 면적 합이 가장 큰 영역들을 동적계획법으로 고른다.
-            candidates = new List<AutoZoneGridCandidate>(4);
+            candidates = new List<AutoZoneGridCandidate>(AutoZoneMaximumCount);
             if (grid == null || grid.LateralCount == 0 || grid.DepthCount == 0)
             {
                 return false;
@@ -410,12 +410,11 @@ namespace GUI.View
                 }
             }
 
-            const int MaximumZoneCount = 4;
-            double[,] rangeAreaSums = new double[MaximumZoneCount + 1, columnCount + 1];
-            int[,] previousCounts = new int[MaximumZoneCount + 1, columnCount + 1];
-            int[,] previousEnds = new int[MaximumZoneCount + 1, columnCount + 1];
-            AutoZoneGridCandidate[,] chosenCandidates = new AutoZoneGridCandidate[MaximumZoneCount + 1, columnCount + 1];
-            for (int zoneCount = 0; zoneCount <= MaximumZoneCount; zoneCount++)
+            double[,] rangeAreaSums = new double[AutoZoneMaximumCount + 1, columnCount + 1];
+            int[,] previousCounts = new int[AutoZoneMaximumCount + 1, columnCount + 1];
+            int[,] previousEnds = new int[AutoZoneMaximumCount + 1, columnCount + 1];
+            AutoZoneGridCandidate[,] chosenCandidates = new AutoZoneGridCandidate[AutoZoneMaximumCount + 1, columnCount + 1];
+            for (int zoneCount = 0; zoneCount <= AutoZoneMaximumCount; zoneCount++)
             {
                 for (int end = 0; end <= columnCount; end++)
                 {
@@ -427,7 +426,7 @@ namespace GUI.View
                 }
             }
 
-            for (int zoneCount = 1; zoneCount <= MaximumZoneCount; zoneCount++)
+            for (int zoneCount = 1; zoneCount <= AutoZoneMaximumCount; zoneCount++)
             {
                 for (int end = 1; end <= columnCount; end++)
                 {
@@ -451,7 +450,7 @@ namespace GUI.View
                         // 60000 each lose to one range of 150000.
                         double candidateAreaSum = rangeAreaSums[zoneCount - 1, start]
                             + GetAutoZoneGridCandidateArea(grid, rangeCandidate)
-                            - 100000.0;
+                            - AutoZoneBandSelectionPenalty;
                         // Sums within 0.001 count as equal and fall through to the candidate
                         // tie-break, which keeps floating noise from deciding the choice.
                         bool hasBetterAreaSum =
@@ -483,7 +482,7 @@ namespace GUI.View
 
             int bestAreaSumZoneCount = 0;
             double bestAreaSum = 0.0;
-            for (int zoneCount = 1; zoneCount <= MaximumZoneCount; zoneCount++)
+            for (int zoneCount = 1; zoneCount <= AutoZoneMaximumCount; zoneCount++)
             {
                 // A zone count is kept only if it beats the best so far by more than 0.001. If no
                 // count gives a positive sum, bestAreaSumZoneCount stays 0, the walk below adds
@@ -813,8 +812,8 @@ namespace GUI.View
             double area = depthSpan * lateralSpan;
 
             return depthSpan >= grid.CellSize
-                && lateralSpan >= 450.0
-                && area >= 100000.0;
+                && lateralSpan >= AutoZoneMinimumLateralSpan
+                && area >= AutoZoneBandMinimumArea;
         }
 
         private static double GetAutoZoneGridCandidateArea(
@@ -1024,8 +1023,8 @@ namespace GUI.View
 
             double depthCoverage = candidate.DepthCellCount * grid.CellSize;
             double lateralCoverage = candidate.LateralCellCount * grid.CellSize;
-            return depthCoverage >= 350.0
-                && lateralCoverage >= 450.0;
+            return depthCoverage >= AutoZoneMinimumDepthSpan
+                && lateralCoverage >= AutoZoneMinimumLateralSpan;
         }
 
         /// <summary>
@@ -1224,9 +1223,9 @@ namespace GUI.View
                 grid == null ? 0 : grid.DepthCount,
                 grid == null ? 0 : grid.LateralCount,
                 usableCellCount,
-                350.0,
-                450.0,
-                100.0);
+                AutoZoneMinimumDepthSpan,
+                AutoZoneMinimumLateralSpan,
+                AutoZoneBackgroundClearance);
         }
 
         /// <summary>
@@ -1264,7 +1263,7 @@ namespace GUI.View
                 grid.LateralCount,
                 grid.CellSize,
                 usableCellCount,
-                100.0,
+                AutoZoneBackgroundClearance,
                 zones == null ? 0 : zones.Count));
 
             if (!isCentralInstall)
