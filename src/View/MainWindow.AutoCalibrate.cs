@@ -98,8 +98,8 @@ namespace GUI.View
 
         private List<AutoZoneRect> CaptureCurrentZoneRects()
         {
-            List<AutoZoneRect> zones = new List<AutoZoneRect>(4);
-            for (int zoneIndex = 1; zoneIndex <= 4; zoneIndex++)
+            List<AutoZoneRect> zones = new List<AutoZoneRect>(AutoZoneMaximumCount);
+            for (int zoneIndex = 1; zoneIndex <= AutoZoneMaximumCount; zoneIndex++)
             {
                 GetZoneValues(zoneIndex, out int left, out int right, out int top, out int bottom);
                 // AutoZoneRect takes (left, top, right, bottom), which differs from the out order
@@ -121,7 +121,7 @@ namespace GUI.View
             // does not write over the new zones.
             EndZoneEdit(true);
 
-            for (int zoneIndex = 1; zoneIndex <= 4; zoneIndex++)
+            for (int zoneIndex = 1; zoneIndex <= AutoZoneMaximumCount; zoneIndex++)
             {
                 // A missing or invalid entry becomes an all-zero rect. This clears that zone in
                 // the model and empties its canvas.
@@ -435,7 +435,7 @@ namespace GUI.View
         private static bool IsAutoZoneIgnoredCenterEdgeBeam(int index, int beamCount)
         {
             // 빔이 4개를 넘으면 양옆 첫/마지막 2빔을 무시한다.
-            return beamCount > 4 && (index < 2 || index >= beamCount - 2);
+            return beamCount > 4 && (index < AutoZoneCenterIgnoredEdgeBeamCount || index >= beamCount - AutoZoneCenterIgnoredEdgeBeamCount);
         }
 
         private static string GetAutoCalibrateSpreadLabel(bool useXSpread)

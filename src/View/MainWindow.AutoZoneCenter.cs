@@ -715,7 +715,7 @@ namespace GUI.View
             {
                 // The summary lists at most four zones. A missing zone prints as 0,0,0,0, though
                 // the caller always passes lists of the same length.
-                for (int i = 0; i < selectedCandidates.Count && i < 4; i++)
+                for (int i = 0; i < selectedCandidates.Count && i < AutoZoneMaximumCount; i++)
                 {
                     AutoZoneFillCandidate candidate = selectedCandidates[i];
                     AutoZoneRect zone = zones != null && zones.Count > i

@@ -86,7 +86,7 @@ namespace GUI.View
             // Before expanding anything, obstacle-free rectangles are added while there is room
             // for them, up to the four-zone cap. Expansion that crosses blocked cells is only
             // reached when this step cannot finish the cover.
-            while (candidates.Count < 4 &&
+            while (candidates.Count < AutoZoneMaximumCount &&
                 bestCoveredCellCount < targetCellCount)
             {
                 AutoZoneFreeSpaceCandidate supplementalCandidate;
@@ -614,7 +614,7 @@ namespace GUI.View
 
             // The depth counts rectangles already chosen. When a primary rectangle is found, the
             // search starts at depth 1 and so adds at most three more.
-            for (int depth = rootCandidateIndexes.Count; depth <= 4; depth++)
+            for (int depth = rootCandidateIndexes.Count; depth <= AutoZoneMaximumCount; depth++)
             {
                 // States are checked before expanding, so the smallest full cover found at each
                 // depth is returned first.
@@ -629,7 +629,7 @@ namespace GUI.View
                     return true;
                 }
 
-                if (depth >= 4)
+                if (depth >= AutoZoneMaximumCount)
                     break;
 
                 List<AutoZoneFreeSpaceCoverageSearchState> nextStates =
@@ -934,10 +934,10 @@ namespace GUI.View
                 int finalLateralIndex = bounds.LateralEnd - 1;
                 bool shouldKeepGlobal = seedIndex < AutoZoneFreeSpaceCoverageGlobalCandidateLimit;
                 bool shouldKeepExtremity =
-                    depthStartCounts[bounds.DepthStart] < 8
-                    || depthEndCounts[finalDepthIndex] < 8
-                    || lateralStartCounts[bounds.LateralStart] < 8
-                    || lateralEndCounts[finalLateralIndex] < 8;
+                    depthStartCounts[bounds.DepthStart] < AutoZoneFreeSpaceCoverageBoundaryCandidateLimit
+                    || depthEndCounts[finalDepthIndex] < AutoZoneFreeSpaceCoverageBoundaryCandidateLimit
+                    || lateralStartCounts[bounds.LateralStart] < AutoZoneFreeSpaceCoverageBoundaryCandidateLimit
+                    || lateralEndCounts[finalLateralIndex] < AutoZoneFreeSpaceCoverageBoundaryCandidateLimit;
                 bool shouldKeepSensorAnchor = IsAutoZoneFreeSpaceSensorAnchorCandidate(grid, bounds);
                 if (!shouldKeepGlobal && !shouldKeepExtremity && !shouldKeepSensorAnchor)
                     continue;

@@ -120,9 +120,8 @@ namespace GUI.View
                 }
 
                 // Each background point is pushed 200 mm beyond its measured distance before
-                // clustering. The failure message below reports the same 200 mm margin. Changing
-                // one without the other makes that message wrong.
-                double distanceWithOffset = frame.Distances[i] + 200.0;
+                // clustering, the same margin the failure message below reports.
+                double distanceWithOffset = frame.Distances[i] + BackgroundOffsetDistance;
 
                 // Beam angles count down from BeamStartDegree by AngleStep per index. For example,
                 // a start of 135 and a step of 0.5 puts beam 10 at 130 degrees. The same formula
@@ -156,13 +155,11 @@ namespace GUI.View
 
             if (greenBoxes.Count == 0)
             {
-                // The numbers shown here (200 mm, 3 points) are written into the message directly.
-                // They must be updated by hand if the clustering or offset rules change.
                 errorMessage = string.Format(
                     CultureInfo.InvariantCulture,
                     "자동 영역을 그릴 초록 기준 박스가 없습니다.\n영역 기준: 저장 배경 + {0:0} mm\n연속 포인트 {1}개 이상인 배경 군집이 필요합니다.",
-                    200.0,
-                    3);
+                    BackgroundOffsetDistance,
+                    BackgroundOffsetClusterMinimumPointCount);
                 return false;
             }
 
@@ -753,15 +750,15 @@ namespace GUI.View
                 }
             }
 
-            // The largest-rectangle search is passed 100.0 here. The strict partition below calls
+            // The largest-rectangle search is passed AutoZoneFreeSpaceMinimumZoneDepth here. The strict partition below calls
             // an overload without it. The loop ends at four zones, when every target is covered,
             // or when no rectangle adds new coverage, which prevents an endless loop on a zero
             // gain.
-            while (candidates.Count < 4 && totalTargetCellCount > 0
+            while (candidates.Count < AutoZoneMaximumCount && totalTargetCellCount > 0
                    && TryFindAutoZoneFreeSpaceLargestRemainingRectangle(
                        maxCoverageGrid,
                        remainingTargets,
-                       100.0,
+                       AutoZoneFreeSpaceMinimumZoneDepth,
                        out AutoZoneFreeSpaceCandidate expanded))
             {
                 int coveredCount = MarkAutoZoneFreeSpaceCoverage(maxCoverageGrid, remainingTargets, expanded);
@@ -793,7 +790,7 @@ namespace GUI.View
         /// </summary>
         private static bool IsAutoZoneFreeSpaceCandidateDeepEnough(AutoZoneFreeSpaceGrid grid, AutoZoneFreeSpaceCandidate candidate)
         {
-            return grid != null && candidate.IsValid && candidate.DepthCellCount * grid.CellSize >= 100.0;
+            return grid != null && candidate.IsValid && candidate.DepthCellCount * grid.CellSize >= AutoZoneFreeSpaceMinimumZoneDepth;
         }
 
         private static AutoZoneFreeSpaceGrid CloneAutoZoneFreeSpaceGrid(AutoZoneFreeSpaceGrid source)
@@ -941,7 +938,7 @@ namespace GUI.View
             int preferredLateralEnd,
             ref int coveredCellCount)
         {
-            if (grid == null || candidates == null || candidates.Count >= 4)
+            if (grid == null || candidates == null || candidates.Count >= AutoZoneMaximumCount)
             {
                 return;
             }
@@ -1111,7 +1108,7 @@ namespace GUI.View
             candidates.Add(primary);
             // This overload marks coverage on the passed grid itself.
             bestCoveredCellCount += MarkAutoZoneFreeSpaceCoverage(grid, remainingTargets, primary);
-            while (candidates.Count < 4 && bestCoveredCellCount < totalTargetCellCount)
+            while (candidates.Count < AutoZoneMaximumCount && bestCoveredCellCount < totalTargetCellCount)
             {
                 if (!TryFindAutoZoneFreeSpaceLargestRemainingRectangle(grid, remainingTargets, out AutoZoneFreeSpaceCandidate candidate))
                 {

@@ -603,7 +603,7 @@ namespace GUI.View
                 .ThenBy(option => option.LargestBlockedCellCount)
                 .ThenBy(option => option.TotalBlockedCellCount)
                 .ThenBy(option => option.Balance)
-                .Take(8)
+                .Take(AutoZoneFreeSpacePartitionSplitLimit)
                 .ToList();
         }
 
