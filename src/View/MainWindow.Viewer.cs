@@ -908,7 +908,7 @@ namespace GUI.View
 
             double[] yLabelTops =
             {
-                OnboardingCardMargin,
+                22,
                 liveHeight / 2 - 6.5,
                 liveHeight - 7 - 26 - 2
             };
@@ -962,7 +962,7 @@ namespace GUI.View
                 Y2 = y2,
                 Stroke = Brushes.LightGray,
                 StrokeThickness = 1,
-                Opacity = AutoZoneEmptyRectMeanLimitTrimLowQuantile
+                Opacity = 0.10
             };
             Live_View.Children.Add(line);
         }
