@@ -52,15 +52,15 @@ namespace GUI.View
         internal Grid Config_Tab;
         internal Grid IP설정;
         internal TextBox Debug;
-        internal TextBox IP_1_Text_Legacy;
-        internal TextBox IP_2_Text_Legacy;
-        internal TextBox IP_3_Text_Legacy;
-        internal TextBox IP_4_Text_Legacy;
-        internal TextBox IP_Port_Text_Legacy;
-        internal Button Board_Toggle_btn_Legacy;
-        internal Button IP_Connect_Btn_Legacy;
-        internal Button IP_Config_Btn_Legacy;
-        internal Button Sensor_Reboot_Btn_Legacy;
+        internal TextBox IP_1_Text;
+        internal TextBox IP_2_Text;
+        internal TextBox IP_3_Text;
+        internal TextBox IP_4_Text;
+        internal TextBox IP_Port_Text;
+        internal Button Board_Toggle_btn;
+        internal Button IP_Connect_Btn;
+        internal Button IP_Config_Btn;
+        internal Button Sensor_Reboot_Btn;
         internal Grid 모드선택;
         internal Grid Mode_Bar_Grid;
         internal Border Mode_Use_bar;
@@ -487,25 +487,25 @@ namespace GUI.View
             // IP 설정
             IP설정 = new Grid();
             Debug = new TextBox();
-            IP_1_Text_Legacy = new TextBox();
-            IP_2_Text_Legacy = new TextBox();
-            IP_3_Text_Legacy = new TextBox();
-            IP_4_Text_Legacy = new TextBox();
-            IP_Port_Text_Legacy = new TextBox();
-            Board_Toggle_btn_Legacy = new Button();
-            IP_Connect_Btn_Legacy = new Button();
-            IP_Config_Btn_Legacy = new Button();
-            Sensor_Reboot_Btn_Legacy = new Button();
+            IP_1_Text = new TextBox();
+            IP_2_Text = new TextBox();
+            IP_3_Text = new TextBox();
+            IP_4_Text = new TextBox();
+            IP_Port_Text = new TextBox();
+            Board_Toggle_btn = new Button();
+            IP_Connect_Btn = new Button();
+            IP_Config_Btn = new Button();
+            Sensor_Reboot_Btn = new Button();
             IP설정.Children.Add(Debug);
-            IP설정.Children.Add(IP_1_Text_Legacy);
-            IP설정.Children.Add(IP_2_Text_Legacy);
-            IP설정.Children.Add(IP_3_Text_Legacy);
-            IP설정.Children.Add(IP_4_Text_Legacy);
-            IP설정.Children.Add(IP_Port_Text_Legacy);
-            IP설정.Children.Add(Board_Toggle_btn_Legacy);
-            IP설정.Children.Add(IP_Connect_Btn_Legacy);
-            IP설정.Children.Add(IP_Config_Btn_Legacy);
-            IP설정.Children.Add(Sensor_Reboot_Btn_Legacy);
+            IP설정.Children.Add(IP_1_Text);
+            IP설정.Children.Add(IP_2_Text);
+            IP설정.Children.Add(IP_3_Text);
+            IP설정.Children.Add(IP_4_Text);
+            IP설정.Children.Add(IP_Port_Text);
+            IP설정.Children.Add(Board_Toggle_btn);
+            IP설정.Children.Add(IP_Connect_Btn);
+            IP설정.Children.Add(IP_Config_Btn);
+            IP설정.Children.Add(Sensor_Reboot_Btn);
             Config_Tab.Children.Add(IP설정);
 
             // 모드 선택
@@ -932,7 +932,7 @@ namespace GUI.View
                 configGroups[i].Children.Add(Cell(new TextBlock { Text = configHeaders[i], FontWeight = FontWeights.SemiBold }, 0, 0, configColumns[i]));
             }
 
-            TextBox[] endpointBoxes = { IP_1_Text_Legacy, IP_2_Text_Legacy, IP_3_Text_Legacy, IP_4_Text_Legacy, IP_Port_Text_Legacy };
+            TextBox[] endpointBoxes = { IP_1_Text, IP_2_Text, IP_3_Text, IP_4_Text, IP_Port_Text };
             string[] endpointPaths = { "IP_1", "IP_2", "IP_3", "IP_4", "PORT" };
             for (int i = 0; i < endpointBoxes.Length; i++)
             {
@@ -940,16 +940,16 @@ namespace GUI.View
                 Bind(endpointBoxes[i], TextBox.TextProperty, endpointPaths[i]);
                 Bind(endpointBoxes[i], IsEnabledProperty, nameof(MainViewModel.ConnectionEndpointEditorEnabled));
             }
-            Cell(Board_Toggle_btn_Legacy, 1, 0).Command = vm.Board_Toggle_Command;
-            Board_Toggle_btn_Legacy.ContentStringFormat = "센서 {0}";
-            Bind(Board_Toggle_btn_Legacy, ContentProperty, nameof(MainViewModel.Board_Toggle_Value));
-            Bind(Board_Toggle_btn_Legacy, IsEnabledProperty, nameof(MainViewModel.BoardToggleEnabled));
-            Cell(IP_Connect_Btn_Legacy, 2, 0, 2).Command = vm.IP_Connect_Command;
-            Bind(IP_Connect_Btn_Legacy, ContentProperty, nameof(MainViewModel.IP_Connect_Value));
-            Cell(IP_Config_Btn_Legacy, 2, 2, 2).Command = vm.IP_Config_Command;
-            IP_Config_Btn_Legacy.Content = "네트워크 설정";
-            Cell(Sensor_Reboot_Btn_Legacy, 2, 4, 2).Command = vm.Sensor_Reboot_Command;
-            Sensor_Reboot_Btn_Legacy.Content = "장치 재시작";
+            Cell(Board_Toggle_btn, 1, 0).Command = vm.Board_Toggle_Command;
+            Board_Toggle_btn.ContentStringFormat = "센서 {0}";
+            Bind(Board_Toggle_btn, ContentProperty, nameof(MainViewModel.Board_Toggle_Value));
+            Bind(Board_Toggle_btn, IsEnabledProperty, nameof(MainViewModel.BoardToggleEnabled));
+            Cell(IP_Connect_Btn, 2, 0, 2).Command = vm.IP_Connect_Command;
+            Bind(IP_Connect_Btn, ContentProperty, nameof(MainViewModel.IP_Connect_Value));
+            Cell(IP_Config_Btn, 2, 2, 2).Command = vm.IP_Config_Command;
+            IP_Config_Btn.Content = "네트워크 설정";
+            Cell(Sensor_Reboot_Btn, 2, 4, 2).Command = vm.Sensor_Reboot_Command;
+            Sensor_Reboot_Btn.Content = "장치 재시작";
             Cell(Debug, 3, 0, 6).IsReadOnly = true;
             Bind(Debug, TextBox.TextProperty, nameof(MainViewModel.Debug_Value), BindingMode.OneWay);
 
