@@ -878,7 +878,7 @@ namespace GUI.View
             summary = null;
             errorMessage = null;
 
-            int beamCount = GUI.Model.MainModel.beam_value;
+            int beamCount = MainModel.beam_value;
             if (beamCount < 2)
             {
                 errorMessage = "자동 영역 데이터 판정 불가\n센서 포인트 수: " + beamCount.ToString(CultureInfo.InvariantCulture);
@@ -888,8 +888,8 @@ namespace GUI.View
             // Spacing between adjacent beams. beamCount - 1 intervals span Total_Angle, for
             // example 270 degrees over 541 beams gives 0.5 degrees. The beamCount < 2 guard above
             // keeps this from dividing by zero.
-            double angleStep = GUI.Model.MainModel.Total_Angle / (beamCount - 1);
-            double angleOffset = GUI.Model.InstallPositionHelper.GetAngleOffset(Install_Postion);
+            double angleStep = MainModel.Total_Angle / (beamCount - 1);
+            double angleOffset = InstallPositionHelper.GetAngleOffset(Install_Postion);
             int centerIndex = (beamCount - 1) / 2;
             // Half-width, in beams, of the central fallback window: 16% of the beam count, held to
             // 32..60. For example 541 beams gives round(86.56) = 87, clamped to 60, so beams
@@ -925,7 +925,7 @@ namespace GUI.View
                 // Beam 0 points at Total_Angle + degree + angleOffset and each later beam steps
                 // back by angleStep. The same formula is used in TryAddAutoZoneObstaclePoint, and
                 // the two must stay identical or obstacle points will not line up with the zones.
-                double angle = (GUI.Model.MainModel.Total_Angle + degree + angleOffset - (angleStep * i)) * Math.PI / 180.0;
+                double angle = (MainModel.Total_Angle + degree + angleOffset - (angleStep * i)) * Math.PI / 180.0;
                 double rawDepth = Math.Cos(angle) * distance;
                 double rawLateral = Math.Sin(angle) * distance;
 
@@ -1018,7 +1018,7 @@ namespace GUI.View
             // within 900..2800. For example a 270 degree scan gives tan(135°) < 0, which clamps to
             // 900. narrowHalfY is 55% of it, kept between 450 and systemMaxHalfY - 100, though
             // never below 450.
-            double systemMaxHalfY = Clamp(Math.Tan(GUI.Model.MainModel.Total_Angle * 0.5 * Math.PI / 180.0) * nearMax, AutoZoneMinWideHalfY, AutoZoneMaxHalfY);
+            double systemMaxHalfY = Clamp(Math.Tan(MainModel.Total_Angle * 0.5 * Math.PI / 180.0) * nearMax, AutoZoneMinWideHalfY, AutoZoneMaxHalfY);
             double narrowMaxHalfY = Math.Max(AutoZoneMinNarrowHalfY, systemMaxHalfY - 100);
             double narrowHalfY = Clamp(systemMaxHalfY * AutoZoneNarrowHalfRatio, AutoZoneMinNarrowHalfY, narrowMaxHalfY);
             AutoZoneRect firstZone = CreateAutoZoneRect(farMin, lateralMedian - narrowHalfY, farMax, lateralMedian + narrowHalfY);
@@ -1109,7 +1109,7 @@ namespace GUI.View
         {
             unsupportedInstallPosition = false;
 
-            double angle = (GUI.Model.MainModel.Total_Angle + degree + angleOffset - (angleStep * index)) * Math.PI / 180.0;
+            double angle = (MainModel.Total_Angle + degree + angleOffset - (angleStep * index)) * Math.PI / 180.0;
             double rawDepth = Math.Cos(angle) * distance;
             double rawLateral = Math.Sin(angle) * distance;
 

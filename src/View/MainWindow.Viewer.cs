@@ -129,7 +129,7 @@ namespace GUI.View
             int dotIndex = 0;
             for (int i = 0; i < beamCount; i++)
             {
-                int sourceDist = Model.Data_Filter.ReadData(buffer, i);
+                int sourceDist = Data_Filter.ReadData(buffer, i);
                 // Zero, negative and 65000-or-above readings are skipped as having no return.
                 if (sourceDist <= 0 || sourceDist >= 65000)
                 {
@@ -139,8 +139,8 @@ namespace GUI.View
                 // Each valid reading is pushed 200 units further along its beam before plotting.
                 // For example, a reading of 1000 is drawn at 1200.
                 double workingDist = sourceDist + BackgroundOffsetDistance;
-                double unitX = Model.xy_table.get_x_table(i);
-                double unitY = Model.xy_table.get_y_table(i);
+                double unitX = xy_table.get_x_table(i);
+                double unitY = xy_table.get_y_table(i);
                 double rawX = unitX * workingDist;
                 double rawY = unitY * workingDist;
 

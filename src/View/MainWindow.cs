@@ -445,8 +445,8 @@ namespace GUI.View
 
             // The install position gives the sensor origin inside the view. The X offset is added
             // to the screen horizontal coordinate, and the Y offset to the vertical one.
-            double live_view_offset_x = GUI.Model.InstallPositionHelper.GetXOffset(Install_Postion, previousWidth);
-            double live_view_offset_y = GUI.Model.InstallPositionHelper.GetYOffset(Install_Postion, previousHeight);
+            double live_view_offset_x = InstallPositionHelper.GetXOffset(Install_Postion, previousWidth);
+            double live_view_offset_y = InstallPositionHelper.GetYOffset(Install_Postion, previousHeight);
             int visibleCount = 0;
 
             int raw_value;
