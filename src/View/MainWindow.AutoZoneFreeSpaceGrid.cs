@@ -241,7 +241,7 @@ namespace GUI.View
                     continue;
                 }
 
-                double distanceMm = frame.Distances[i] - 0;
+                double distanceMm = frame.Distances[i] - AutoZoneFreeSpaceBackgroundClearance;
                 if (distanceMm <= 0.0)
                 {
                     continue;
@@ -269,7 +269,7 @@ namespace GUI.View
                 // This value is always zero, so the lateral range always includes 0, the sensor's
                 // own line. For example, if every beam ends at lateral +500..+2000, the range
                 // still becomes 0..2000.
-                double firstBeamFrontLateral = lateralDirection / depthDirection * 0;
+                double firstBeamFrontLateral = lateralDirection / depthDirection * AutoZoneFreeSpaceMinimumDepth;
                 depthExtent = Math.Max(depthExtent, depth);
                 minLateral = Math.Min(minLateral, Math.Min(depthEndLateral, firstBeamFrontLateral));
                 maxLateral = Math.Max(maxLateral, Math.Max(depthEndLateral, firstBeamFrontLateral));
@@ -286,7 +286,7 @@ namespace GUI.View
                 return false;
             }
 
-            double depthRange = depthExtent - 0;
+            double depthRange = depthExtent - AutoZoneFreeSpaceMinimumDepth;
             double lateralRange = maxLateral - minLateral;
             // The cell is at least 20 mm and otherwise about 1/400 of the larger extent, which
             // caps each axis at roughly 400 cells. For example, a depth of 6000 mm and a lateral
@@ -298,7 +298,7 @@ namespace GUI.View
             // only grow.
             cellSize = Math.Ceiling(cellSize / AutoZoneRoundUnit) * AutoZoneRoundUnit;
 
-            double depthGridMin = Math.Floor(0 / cellSize) * cellSize;
+            double depthGridMin = Math.Floor(AutoZoneFreeSpaceMinimumDepth / cellSize) * cellSize;
             double depthGridMax = Math.Ceiling(depthExtent / cellSize) * cellSize;
             // The lateral edges are snapped outward to whole cells. For example, with 25 mm cells
             // a minimum of -3010 becomes floor(-120.4) * 25 = -3025. Depth always starts at 0.
