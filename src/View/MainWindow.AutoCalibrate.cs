@@ -1,16 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
-using System.IO.Compression;
-using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using GUI.Model;
-using Ink = System.Windows.Ink;
 
 namespace GUI.View
 {

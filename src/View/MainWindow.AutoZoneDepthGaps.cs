@@ -1,16 +1,7 @@
 using System;
-using System.IO.Ports;
-using System.Net.Sockets;
 using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Controls;
-using Microsoft.Win32;
-using System.Linq;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Runtime.InteropServices.ComTypes;
-using System.Windows.Threading;
-using System.Windows.Resources;
 using GUI.Model;
 
 namespace GUI.View

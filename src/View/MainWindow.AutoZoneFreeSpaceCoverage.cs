@@ -1,26 +1,7 @@
-using System.IO;
 using System.Windows;
 using System;
-using System.Windows.Input;
-using GUI.Model;
 using System.Linq;
-using System.Windows.Threading;
-using System.Windows.Media.Media3D;
-using GUI.ViewModel;
-using System.Windows.Shapes;
-using System.Windows.Controls;
-
-using System.Collections;
 using System.Collections.Generic;
-using Path = System.IO.Path;
-using Point = System.Windows.Point;
-using System.Windows.Documents;
-using System.Windows.Interop;
-using Keyboard = System.Windows.Input.Keyboard;
-using MouseEventArgs = System.Windows.Input.MouseEventArgs;
-using MouseButtonEventArgs = System.Windows.Input.MouseButtonEventArgs;
-using ContextMenu = System.Windows.Controls.ContextMenu;
-using Clipboard = System.Windows.Clipboard;
 
 namespace GUI.View
 {

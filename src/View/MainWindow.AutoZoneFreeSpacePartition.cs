@@ -1,15 +1,8 @@
-using GalaSoft.MvvmLight.Messaging;
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using Ellipse = System.Windows.Shapes.Ellipse;
-using Line = System.Windows.Shapes.Line;
-using Rectangle = System.Windows.Shapes.Rectangle;
 
 namespace GUI.View
 {

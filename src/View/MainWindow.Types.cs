@@ -1,12 +1,6 @@
 using System;
-using System.Net.Sockets;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using System.Windows.Resources;
-using Microsoft.Win32;
 
 namespace GUI.View
 {

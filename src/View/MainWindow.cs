@@ -1,21 +1,13 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Runtime;
-using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Documents;
-using System.Windows.Markup;
-using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using GUI.Model;
 using GUI.ViewModel;
 using System.Windows.Threading;
 using System.ComponentModel;
-using System.Windows.Media.Effects;
 using System.Runtime.CompilerServices;
 
 namespace GUI.View
