@@ -392,7 +392,6 @@ namespace GUI.View
         const double BackgroundOffsetClusterBoxPadding = 7.0;
         const double BackgroundOffsetClusterMinimumBoxSize = 12.0;
 
-
         /// <summary>
         /// Setting the same array instance again raises no change notification. This is a reference
         /// comparison, so changing the array's contents in place is not noticed.
